@@ -1,0 +1,7 @@
+namespace uSync.Publisher
+{
+    public static class PublisherAuthorizationPolcies
+    {
+        public const string PublisherTreeAccess = "PublisherTreeAccess";
+    }
+}

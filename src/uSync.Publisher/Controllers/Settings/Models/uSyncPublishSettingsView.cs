@@ -1,0 +1,24 @@
+using Umbraco.Cms.Core;
+
+using uSync.Publisher.Configuration;
+using uSync.Publisher.Controllers.Servers.Models;
+
+namespace uSync.Publisher.Controllers.Settings.Models;
+
+public class uSyncPublishSettingsView
+{
+    public bool OutgoingEnabled { get; set; }
+    public bool IncomingEnabled { get; set; }
+
+    public SyncPublishServerView Server { get; set; }
+
+    public bool HasAppId { get; set; }
+
+    public required string ServerUrl { get; set; }
+    public required string ServerName { get; set; }
+
+    /// <summary>
+    ///  is the current host in the server list?
+    /// </summary>
+    public bool IsInList{ get; set; }
+}
