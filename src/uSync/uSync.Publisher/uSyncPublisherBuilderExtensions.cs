@@ -184,7 +184,7 @@ namespace uSync.Publisher
                     Description = "API Access to uSync.Publisher operations.",
                 });
 
-                options.DocumentFilter<Welvemex.Processing.Core.Configuration.ProcessingTypeBasedDocumentFilter<PublisherProcessingOptions>>();
+                options.DocumentFilter<Jumoo.Processing.Core.Configuration.ProcessingTypeBasedDocumentFilter<PublisherProcessingOptions>>();
             });
 
             return builder;

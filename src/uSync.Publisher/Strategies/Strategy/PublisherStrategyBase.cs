@@ -2,8 +2,8 @@
 using System.Net.Http.Headers;
 using System.Threading.Channels;
 
-using Welvemex.Processing.Core.Processing.Interfaces;
-using Welvemex.Processing.Core.Processing.Models;
+using Jumoo.Processing.Core.Processing.Interfaces;
+using Jumoo.Processing.Core.Processing.Models;
 
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;

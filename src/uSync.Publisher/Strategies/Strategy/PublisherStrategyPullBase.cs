@@ -1,6 +1,6 @@
-using Welvemex.Processing.Core.Processing.Extensions;
-using Welvemex.Processing.Core.Processing.Interfaces;
-using Welvemex.Processing.Core.Processing.Models;
+using Jumoo.Processing.Core.Processing.Extensions;
+using Jumoo.Processing.Core.Processing.Interfaces;
+using Jumoo.Processing.Core.Processing.Models;
 
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;

@@ -1,8 +1,8 @@
 using Umbraco.Cms.Core.DependencyInjection;
 using uSync.Publisher.Strategies.Strategy.Background;
 using uSync.Publisher.Strategies.Strategy.Interactive;
-using Welvemex.Processing.Core.Processing.Strategy;
-using Welvemex.Processing.Core.Processing;
+using Jumoo.Processing.Core.Processing.Strategy;
+using Jumoo.Processing.Core.Processing;
 using Umbraco.Cms.Core.Composing;
 using uSync.Publisher.Strategies.Processor;
 using Microsoft.Extensions.DependencyInjection;
