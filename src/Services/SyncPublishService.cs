@@ -327,5 +327,5 @@ public class SyncPublishService
     }
 
     public async Task FireCompletedNotification(PublisherActionRequest request)
-        => await _eventAggregator.PublishAsync(new PublisherNotifications.uSyncPublisherCompletedNotification(request));
+        => await _eventAggregator.PublishAsync(new Notifications.PublisherNotifications.uSyncPublisherCompletedNotification(request));
 }

@@ -5,7 +5,7 @@ namespace uSync.Publisher.Actions
 {
     public class CompareRemote : IAction, IDiscoverable
     {
-        public char Letter => '~';
+        public string Letter => "~";
         public bool ShowInNotifier => false;
 
         public bool CanBePermissionAssigned => true;

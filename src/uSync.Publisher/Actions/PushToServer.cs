@@ -6,7 +6,7 @@ namespace uSync.Publisher.Actions
 {
     public class PushToServer : IAction, IDiscoverable
     {
-        public char Letter => '>';
+        public string Letter => ">";
         public bool ShowInNotifier => false;
         public bool CanBePermissionAssigned => true;
         public string Icon => "icon-arrow-right";

@@ -56,6 +56,7 @@ namespace uSync.Publisher.Controllers
 
         private readonly IEntityService _entityService;
         private readonly IUserService _userService;
+        private readonly IUserGroupService _userGroupService;
         private readonly IBackOfficeSecurityAccessor _backOfficeSecurityAccessor;
 
         private readonly ILoggerFactory _loggerFactory;
@@ -74,10 +75,12 @@ namespace uSync.Publisher.Controllers
             SyncServerService serverService,
             SyncItemBrowserService browserService,
             IShortStringHelper shortStringHelper,
-            uSyncConfigurationManipulator configurationManipulator)
+            uSyncConfigurationManipulator configurationManipulator,
+            IUserGroupService userGroupService)
         {
             _loggerFactory = loggerFactory;
             _entityService = entityService;
+            _userGroupService = userGroupService;
             _userService = userService;
             _globalSettings = options.Value;
             _webHostEnvironment = webHostEnvironment;
@@ -172,19 +175,19 @@ namespace uSync.Publisher.Controllers
                 }
             }
 
-            var publisher = _publisherFactory.GetPublisher(server.Alias);
-            view.Server.PublisherConfig = publisher.ConfigView;
+            var publisher = _publisherFactory.GetPublisherByServer(server.Alias);
+            view.Server.PublisherConfig = publisher.ConfigElement;
 
-            if (!string.IsNullOrWhiteSpace(publisher.ConfigView))
+            if (!string.IsNullOrWhiteSpace(publisher.ConfigElement))
             {
-                publisher.CheckPublisherSettings(view.Server.PublisherSettings);
+                (publisher as ISyncPublisher)?.CheckPublisherSettings(view.Server.PublisherSettings);
             }
 
             return view;
         }
 
         private string GetUmbracoUrl()
-            => _hostingEnvironment.ApplicationMainUrl.AbsoluteUri.TrimEnd('/') + _globalSettings.GetBackOfficePath(_hostingEnvironment);
+            => _hostingEnvironment.ApplicationMainUrl.AbsoluteUri.TrimEnd('/') + _hostingEnvironment.GetBackOfficePath();
 
         [HttpGet]
         public async Task<uSyncPublishServerStatus> CheckServerUrl(string url)
@@ -196,7 +199,7 @@ namespace uSync.Publisher.Controllers
 
             if (publisher != null)
             {
-                status = await publisher.GetStatusByUrl(url);
+                status = await publisher.GetServerStatusByUrl(url);
             }
             else
             {
@@ -224,10 +227,10 @@ namespace uSync.Publisher.Controllers
             }
             else
             {
-                var publisher = _publisherFactory.GetPublisher(server);
+                var publisher = _publisherFactory.GetPublisherByServer(server);
                 if (publisher != null)
                 {
-                    status = await publisher.GetStatus(server);
+                    status = await publisher.GetServerStatus(server);
                 }
                 else
                 {
@@ -303,12 +306,12 @@ namespace uSync.Publisher.Controllers
 
                 var view = new SyncPublishServerView(server);
 
-                var publisher = _publisherFactory.GetPublisher(server.Alias);
-                view.PublisherConfig = publisher.ConfigView;
+                var publisher = _publisherFactory.GetPublisherByServer(server.Alias);
+                view.PublisherConfig = publisher.ConfigElement;
 
-                if (!string.IsNullOrWhiteSpace(publisher.ConfigView))
+                if (!string.IsNullOrWhiteSpace(publisher.ConfigElement))
                 {
-                    publisher.CheckPublisherSettings(view.PublisherSettings);
+                    (publisher as ISyncPublisher)?.CheckPublisherSettings(view.PublisherSettings);
                 }
 
                 return view;
@@ -426,7 +429,7 @@ namespace uSync.Publisher.Controllers
         [Authorize(Policy = "PublisherTreeAccess")]
         [HttpDelete]
         public bool DeleteServer(string server)
-            => _publishConfig.DeleteServer(server);
+            => _publishConfig.DeleteServer(_publishConfig.GetByAlias(server)?.Key ?? Guid.Empty);
 
 
         [Authorize(Policy = "PublisherTreeAccess")]
@@ -488,7 +491,7 @@ namespace uSync.Publisher.Controllers
         [Authorize(Policy = "PublisherTreeAccess")]
         [HttpGet]
         public IEnumerable<UserGroupListModel> GetUserGroups()
-            => _userService.GetAllUserGroups().Select(x => new UserGroupListModel()
+            => _userGroupService.GetAllAsync(0, int.MaxValue).Result.Items.Select(x => new UserGroupListModel()
             {
                 Icon = x.Icon,
                 Name = x.Name,
@@ -516,9 +519,9 @@ namespace uSync.Publisher.Controllers
         private string LoadLocal(string filename)
         {
             var file = _webHostEnvironment.WebRootFileProvider.GetFileInfo(WebPath.Combine("/App_Plugins/uSyncPublisher/", filename));
-            if (file != null && File.Exists(file.PhysicalPath))
+            if (file != null && System.IO.File.Exists(file.PhysicalPath))
             {
-                return File.ReadAllText(file.PhysicalPath);
+                return System.IO.File.ReadAllText(file.PhysicalPath);
             }
             return "[]";
         }
@@ -527,7 +530,7 @@ namespace uSync.Publisher.Controllers
         [HttpGet]
         public AppKeySetupResult CreateKeys()
         {
-            var (appId, appKey) = PublishAuthGen.GenertateAppKeyPair();
+            var (appId, appKey) = PublishAuthGen.GenerateAppKeyPair();
             var result = new AppKeySetupResult()
             {
                 AppId = appId,
@@ -618,7 +621,7 @@ namespace uSync.Publisher.Controllers
         [Authorize(Policy = "SectionAccessMedia")]
         public async Task<uSyncItemFolder> GetMediaFolders(Guid id, string server, int page = 1)
         {
-            var publisher = _publisherFactory.GetPublisher(server);
+            var publisher = _publisherFactory.GetPublisherByServer(server);
             if (publisher != null && publisher is IBrowsingPublisher browsingPublisher)
                 return await browsingPublisher.GetMediaFolders(id, server, page);
 
@@ -629,7 +632,7 @@ namespace uSync.Publisher.Controllers
         [HttpGet]
         public async Task<uSyncItemFolder> GetContentFolders(Guid id, string server, int page = 1)
         {
-            var publisher = _publisherFactory.GetPublisher(server);
+            var publisher = _publisherFactory.GetPublisherByServer(server);
             if (publisher != null && publisher is IBrowsingPublisher browsingPublisher)
                 return await browsingPublisher.GetContentFolders(id, server, page);
 
@@ -655,7 +658,7 @@ namespace uSync.Publisher.Controllers
         [HttpPost]
         public async Task<IEnumerable<SyncBrowserItemChange>> CalculateContentChanges([FromQuery] string server, IEnumerable<Udi> udis)
         {
-            var publisher = _publisherFactory.GetPublisher(server);
+            var publisher = _publisherFactory.GetPublisherByServer(server);
             if (publisher != null && publisher is IBrowsingPublisher browsingPublisher)
                 return await browsingPublisher.GetStatuses("document", udis , server);
 
@@ -667,7 +670,7 @@ namespace uSync.Publisher.Controllers
         [HttpPost]
         public async Task<IEnumerable<SyncBrowserItemChange>> CalculateMediaChanges([FromQuery] string server, IEnumerable<Udi> udis)
         {
-            var publisher = _publisherFactory.GetPublisher(server);
+            var publisher = _publisherFactory.GetPublisherByServer(server);
             if (publisher != null && publisher is IBrowsingPublisher browsingPublisher)
                 return await browsingPublisher.GetStatuses("media", udis, server);
 
@@ -680,7 +683,7 @@ namespace uSync.Publisher.Controllers
         {
             var view = new SplitEntityView();
 
-            var publisher = _publisherFactory.GetPublisher(server);
+            var publisher = _publisherFactory.GetPublisherByServer(server);
             if (publisher != null && publisher is IBrowsingPublisher browsingPublisher)
                 view.Remote = await browsingPublisher.GetContentEntity(id, server);
 
@@ -694,7 +697,7 @@ namespace uSync.Publisher.Controllers
         {
             var view = new SplitEntityView();
 
-            var publisher = _publisherFactory.GetPublisher(server);
+            var publisher = _publisherFactory.GetPublisherByServer(server);
             if (publisher != null && publisher is IBrowsingPublisher browsingPublisher)
                 view.Remote = await browsingPublisher.GetMediaEntity(id, server);
 

@@ -39,7 +39,7 @@ namespace uSync.Publisher.Controllers
             request.EnsureRequest();
 
             return await _actionService.GetAction(
-                server: request.Server,
+                serverAlias: request.Server,
                 actionAlias: request.ActionAlias,
                 mode: request.Mode,
                 options: request.Options,

@@ -17,7 +17,7 @@ public class SyncBackgroundPublisher(
     ILoggerFactory loggerFactory,
     ILogger<SyncPublisherBase> logger,
     SyncItemBrowserService browserService)
-        : SyncBrowsablePublisherBase(syncPublishConfig, serverService, loggerFactory, logger, browserService), ISyncPubisher, ISyncBrowsablePublisher
+        : SyncBrowsablePublisherBase(syncPublishConfig, serverService, loggerFactory, logger, browserService), ISyncPubisher, IBrowsingPublisher
 {
     public string Name => "Background Sync Connector";
 

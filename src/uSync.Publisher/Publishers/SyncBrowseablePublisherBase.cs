@@ -9,6 +9,7 @@ using System.Xml.Linq;
 using Microsoft.Extensions.Logging;
 
 using Umbraco.Cms.Core;
+using Constants = Umbraco.Cms.Core.Constants;
 
 using uSync.Core.Extensions;
 using uSync.Publisher.Configuration;
@@ -33,7 +34,7 @@ public abstract class SyncBrowsablePublisherBase(
     ILoggerFactory loggerFactory,
     ILogger<SyncPublisherBase> logger,
     SyncItemBrowserService browserService)
-        : SyncPublisherBase(syncPublishConfig, serverService, loggerFactory, logger)
+        : SyncPublisherBase(syncPublishConfig, serverService, loggerFactory, logger), IBrowsingPublisher
 {
     private readonly SyncItemBrowserService _browserService = browserService;
 
@@ -57,7 +58,7 @@ public abstract class SyncBrowsablePublisherBase(
         };
     }
 
-    private async Task<uSyncItemFolder> GetMediaFolders(Guid id, string target, int page = 1)
+    public async Task<uSyncItemFolder> GetMediaFolders(Guid id, string target, int page = 1)
     {
         using var client = GetHMACClient();
 
@@ -75,7 +76,7 @@ public abstract class SyncBrowsablePublisherBase(
         return responseJson.DeserializeJson<uSyncItemFolder>();
     }
 
-    private async Task<uSyncItemFolder> GetContentFolders(Guid id, string target, int page = 1)
+    public async Task<uSyncItemFolder> GetContentFolders(Guid id, string target, int page = 1)
     {
         using var client = GetHMACClient();
 
@@ -129,7 +130,7 @@ public abstract class SyncBrowsablePublisherBase(
         return responseJson.DeserializeJson<uSyncEntityView>() ?? new uSyncEntityView();
     }
 
-    public async Task<List<SyncBrowserItemChange>> GetStatuses(string entityType, IEnumerable<Udi> udis, string target)
+    public async Task<IEnumerable<SyncBrowserItemChange>> GetStatuses(string entityType, IEnumerable<Udi> udis, string target)
     {
         using var client = GetHMACClient();
         var endpoint = entityType == Constants.UdiEntityType.Document

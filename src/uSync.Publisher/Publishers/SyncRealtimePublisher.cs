@@ -15,7 +15,7 @@ public class SyncRealtimePublisher(
     ILoggerFactory loggerFactory,
     ILogger<SyncPublisherBase> logger,
     SyncItemBrowserService browserService)
-        : SyncBrowsablePublisherBase(syncPublishConfig, serverService, loggerFactory, logger, browserService), ISyncPubisher, ISyncBrowsablePublisher
+        : SyncBrowsablePublisherBase(syncPublishConfig, serverService, loggerFactory, logger, browserService), ISyncPubisher, IBrowsingPublisher
 {
     public string Name => "Realtime Sync Connector";
 

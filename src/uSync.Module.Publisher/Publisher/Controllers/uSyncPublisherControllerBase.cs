@@ -70,5 +70,5 @@ public class uSyncPublisherControllerBase : uSyncExpansionsControllerBase
     ///  Use the Global settings to work out the back office path for Umbraco.
     /// </summary>
     protected string GetUmbracoUrl()
-        => _hostingEnvironment.ApplicationMainUrl.AbsoluteUri.TrimEnd('/') + _globalSettings.GetBackOfficePath(_hostingEnvironment);
+        => _hostingEnvironment.ApplicationMainUrl.AbsoluteUri.TrimEnd('/') + _hostingEnvironment.GetBackOfficePath();
 }

@@ -13,12 +13,13 @@ using Umbraco.Extensions;
 using uSync.Expansions.Core;
 using uSync.Expansions.Core.Helpers;
 using uSync.Publisher.Configuration;
-using uSync.Publisher.Controllers.Servers.Models;
 using uSync.Publisher.Models;
 using uSync.Publisher.Publishers;
 using uSync.Publisher.Services;
 
 namespace uSync.Publisher.Controllers.Servers;
+
+using uSync.Publisher.Controllers.Servers.Models;
 
 [ApiExplorerSettings(GroupName = "Servers")]
 public class PublisherServerController : uSyncPublisherControllerBase

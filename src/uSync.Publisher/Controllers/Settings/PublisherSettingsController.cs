@@ -16,14 +16,15 @@ using Umbraco.Extensions;
 
 using uSync.Expansions.Core;
 using uSync.Publisher.Configuration;
-using uSync.Publisher.Controllers.Servers.Models;
-using uSync.Publisher.Controllers.Settings.Models;
 using uSync.Publisher.Security;
 using uSync.Publisher.Services;
 
 using static Umbraco.Cms.Core.Constants.Conventions;
 
 namespace uSync.Publisher.Controllers.Settings;
+
+using uSync.Publisher.Controllers.Servers.Models;
+using uSync.Publisher.Controllers.Settings.Models;
 
 [ApiExplorerSettings(GroupName = "Settings")]
 public class PublisherSettingsController(

@@ -16,14 +16,11 @@ using Umbraco.Extensions;
 using uSync.Core.Sync;
 using uSync.Expansions.Core.Authorization;
 using uSync.Expansions.Core.Extensions;
-using uSync.Expansions.Core.Strategies.Configuration.Server;
-using uSync.Expansions.Core.Strategies.Helpers;
 using uSync.Expansions.Core.Strategies.Models;
 using uSync.Publisher.Configuration;
 using uSync.Publisher.Models;
 using uSync.Publisher.Services;
 using uSync.Publisher.Strategies.Models;
-using uSync.Publisher.Strategies.Strategy.Pull;
 
 using Constants = uSync.Publisher.Configuration.Constants;
 

@@ -21,11 +21,12 @@ using uSync.Core.Extensions;
 using uSync.Expansions.Core;
 using uSync.Expansions.Core.Extensions;
 using uSync.Publisher.Configuration;
-using uSync.Publisher.Exceptions;
 using uSync.Publisher.Extensions;
 using uSync.Publisher.Models;
 using uSync.Publisher.Services;
 using uSync.Publisher.Strategies.Extensions;
+
+using Constants = uSync.Publisher.Configuration.Constants;
 using uSync.Publisher.Strategies.Models;
 
 namespace uSync.Publisher.Strategies.Strategy;
@@ -212,7 +213,7 @@ public abstract class PublisherStrategyPushBase : InteractiveStrategyBase
         if (request.Options.IncludeContent)
         {
             // force dependency flags to ignore Children.
-            itemsToPackage.AppendFlagsToAll(Dependency.DependencyFlags.FullNodeCheck);
+            itemsToPackage.AppendFlagsToAll(uSync.Core.Dependency.DependencyFlags.FullNodeCheck);
         }
 
         var result = await PublishService.GetAllItems(request.Id, itemsToPackage);

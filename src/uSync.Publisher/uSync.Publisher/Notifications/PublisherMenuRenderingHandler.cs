@@ -4,6 +4,7 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 
 using Umbraco.Cms.Core;
+using Constants = Umbraco.Cms.Core.Constants;
 using Umbraco.Cms.Core.Configuration.Models;
 using Umbraco.Cms.Core.Events;
 using Umbraco.Cms.Core.Hosting;
@@ -284,7 +285,7 @@ public class PublisherMenuRenderingHandler : INotificationHandler<MenuRenderingN
         // Getting the current URL so we know when to hide the link to "this" server
         SyncPublishServer? thisServer = null;
 
-        var currentUrl = _hostingEnvironment.ApplicationMainUrl.AbsoluteUri.TrimEnd('/') + _globalSettings.GetBackOfficePath(_hostingEnvironment);
+        var currentUrl = _hostingEnvironment.ApplicationMainUrl.AbsoluteUri.TrimEnd('/') + _hostingEnvironment.GetBackOfficePath();
         if (!string.IsNullOrWhiteSpace(currentUrl))
         {
             // pass false, if the current server is not allowed to be pushed or pulled then we dont want the server selector dialog to include it.

@@ -34,7 +34,7 @@ public class PublisherServerVariablesHandler : INotificationHandler<ServerVariab
         var values = new Dictionary<string, object>
         {
             { "publisherService", linkGenerator.GetUmbracoApiServiceBaseUrl<uSyncPublisherApiController>(controller => controller.GetApi()) },
-            { "receiveService", linkGenerator.GetUmbracoApiServiceBaseUrl<uSyncReceiveApiController>(controller => controller.GetApi()) },
+            { "receiveService", linkGenerator.GetUmbracoApiServiceBaseUrl<uSyncReceiveApiController>(controller => controller.Enabled()) },
             { "publishService", linkGenerator.GetUmbracoApiServiceBaseUrl<uSyncPublishApiController>(controller => controller.GetApi()) },
             { "version", uSyncPublisher.AppVersion },
             { "alias", "publisher" },

@@ -64,7 +64,7 @@ namespace uSync.Publisher.HealthChecks
         }
 
         /// <inheritdoc />
-        public override async Task<IEnumerable<HealthCheckStatus>> GetStatus()
+        public override async Task<IEnumerable<HealthCheckStatus>> GetStatusAsync()
         {
             return new[] {
                 await CheckMappersAsync()

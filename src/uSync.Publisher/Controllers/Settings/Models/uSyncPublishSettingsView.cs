@@ -1,9 +1,10 @@
 using Umbraco.Cms.Core;
 
 using uSync.Publisher.Configuration;
-using uSync.Publisher.Controllers.Servers.Models;
 
 namespace uSync.Publisher.Controllers.Settings.Models;
+
+using uSync.Publisher.Controllers.Servers.Models;
 
 public class uSyncPublishSettingsView
 {

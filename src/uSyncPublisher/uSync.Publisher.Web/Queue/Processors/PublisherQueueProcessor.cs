@@ -212,7 +212,7 @@ namespace uSync.Publisher.Queue.Processors
 
         private string GetUmbracoUrl()
         {
-            return $"{_hostingEnvironment.ApplicationMainUrl.AbsoluteUri.TrimEnd('/')}{_globalSettings.GetBackOfficePath(_hostingEnvironment)}";
+            return $"{_hostingEnvironment.ApplicationMainUrl.AbsoluteUri.TrimEnd('/')}{_hostingEnvironment.GetBackOfficePath()}";
         }
 
         private async Task<HubConnection> GetSignalRHub(string url, Guid requestId)
@@ -238,7 +238,7 @@ namespace uSync.Publisher.Queue.Processors
                 });
             });
 
-            hubConnection.On<SyncProgressSummary>("Add", async (summary) =>
+            hubConnection.On<uSync.BackOffice.Models.SyncProgressSummary>("Add", async (summary) =>
             {
                 await _hubContext.SendMessage("queue", new QueueUpdateMessage
                 {

@@ -1,0 +1,65 @@
+using uSync.Publisher.Controllers.Settings.Models;
+using uSync.Publisher.Models;
+
+namespace uSync.Publisher.Publishers;
+
+/// <summary>
+///  A publisher (connector) that moves items to and from a server through a processing pipeline.
+/// </summary>
+public interface ISyncPubisher
+{
+    /// <summary>
+    ///  display name
+    /// </summary>
+    string Name { get; }
+
+    /// <summary>
+    ///  unique alias (servers name their publisher by it)
+    /// </summary>
+    string Alias { get; }
+
+    /// <summary>
+    ///  what the publisher does
+    /// </summary>
+    string Description { get; }
+
+    /// <summary>
+    ///  back office element that configures the publisher for a server
+    /// </summary>
+    string? ConfigElement { get; }
+
+    /// <summary>
+    ///  the pipeline processor that runs this publisher's strategies
+    /// </summary>
+    string Processor { get; }
+
+    /// <summary>
+    ///  the strategy used for a publish mode
+    /// </summary>
+    string GetStrategy(PublishMode mode);
+
+    /// <summary>
+    ///  is the publisher ready to publish to the server
+    /// </summary>
+    Task<bool> IsEnabled(string target);
+
+    /// <summary>
+    ///  status of the server with this alias
+    /// </summary>
+    Task<SyncServerStatus> GetServerStatus(string serverAlias);
+
+    /// <summary>
+    ///  status of the server at this url
+    /// </summary>
+    Task<SyncServerStatus> GetServerStatusByUrl(string serverUrl);
+
+    /// <summary>
+    ///  clean up what a publish left on the server
+    /// </summary>
+    Task<bool> Clean(Guid id, string server);
+
+    /// <summary>
+    ///  the server list of a remote site
+    /// </summary>
+    Task<SyncSettingsRequestModel> GetSettings(string serverUrl);
+}

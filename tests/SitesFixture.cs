@@ -1,0 +1,134 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Security.Cryptography;
+using System.Text;
+
+using Xunit;
+
+namespace uSync.Publisher.Tests;
+
+/// <summary>
+///  Starts the two sites (local and remote) from the README's start script, each with fresh data,
+///  and gives back-office clients for them.
+/// </summary>
+public sealed class SitesFixture : IAsyncLifetime
+{
+    public const int LocalPort = 5201;
+    public const int RemotePort = 5202;
+
+    public static readonly string Root = FindRoot();
+
+    private readonly List<System.Diagnostics.Process> _processes = [];
+
+    public string LocalUrl => $"http://127.0.0.1:{LocalPort}";
+    public string RemoteUrl => $"http://127.0.0.1:{RemotePort}";
+
+    /// <summary>
+    ///  a back-office client for the local site (logged in as the admin user).
+    /// </summary>
+    public HttpClient Local { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        await Task.WhenAll(
+            StartSite(LocalPort, "test-local"),
+            StartSite(RemotePort, "test-remote", "uSync__Publisher__Settings__IncomingEnabled=true"));
+
+        Local = await LoginAsync(LocalUrl);
+    }
+
+    public Task DisposeAsync()
+    {
+        foreach (var process in _processes)
+        {
+            if (!process.HasExited) process.Kill(true);
+            process.Dispose();
+        }
+        return Task.CompletedTask;
+    }
+
+    public static string DataFolder(string name) => Path.Combine(Root, "sites", name);
+
+    private async Task StartSite(int port, string name, params string[] environment)
+    {
+        var data = DataFolder(name);
+        if (Directory.Exists(data)) Directory.Delete(data, true);
+
+        var info = new ProcessStartInfo("bash", [Path.Combine(Root, "site", "start.sh"), port.ToString(), name, .. environment])
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        info.Environment["NOBUILD"] = "1";
+
+        var process = System.Diagnostics.Process.Start(info) ?? throw new InvalidOperationException("cannot start " + name);
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        _processes.Add(process);
+
+        using var client = new HttpClient();
+        var status = $"http://127.0.0.1:{port}/umbraco/management/api/v1/server/status";
+        var timer = Stopwatch.StartNew();
+        while (timer.Elapsed < TimeSpan.FromMinutes(3))
+        {
+            if (process.HasExited) throw new InvalidOperationException($"{name} stopped with {process.ExitCode}");
+            try
+            {
+                if ((await client.GetStringAsync(status)).Contains("\"Run\"")) return;
+            }
+            catch (HttpRequestException) { }
+            await Task.Delay(500);
+        }
+
+        throw new TimeoutException($"{name} did not reach Run");
+    }
+
+    /// <summary>
+    ///  log in to the back office (as ../shared/backoffice-login.sh does) and return a client
+    ///  that sends the token.
+    /// </summary>
+    public static async Task<HttpClient> LoginAsync(string baseUrl, string user = "admin@example.com", string password = "Password1234!")
+    {
+        var cookies = new CookieContainer();
+        var client = new HttpClient(new HttpClientHandler { CookieContainer = cookies, AllowAutoRedirect = false }) { BaseAddress = new Uri(baseUrl) };
+
+        var login = await client.PostAsJsonAsync("/umbraco/management/api/v1/security/back-office/login", new { username = user, password });
+        login.EnsureSuccessStatusCode();
+
+        var verifier = Convert.ToBase64String(RandomNumberGenerator.GetBytes(48)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var redirect = $"{baseUrl}/umbraco/oauth_complete";
+
+        await client.GetAsync($"/umbraco/management/api/v1/security/back-office/authorize?client_id=umbraco-back-office&response_type=code&redirect_uri={Uri.EscapeDataString(redirect)}&code_challenge={challenge}&code_challenge_method=S256&scope=offline_access&state=x");
+
+        var token = await client.PostAsync("/umbraco/management/api/v1/security/back-office/token", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["code"] = "[redacted]",
+            ["grant_type"] = "authorization_code",
+            ["client_id"] = "umbraco-back-office",
+            ["redirect_uri"] = redirect,
+            ["code_verifier"] = verifier,
+        }));
+        token.EnsureSuccessStatusCode();
+
+        client.DefaultRequestHeaders.Add("Authorization", "Bearer [redacted]");
+        return client;
+    }
+
+    private static string FindRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "uSync.Publisher.sln")))
+            dir = dir.Parent;
+        return dir?.FullName ?? throw new DirectoryNotFoundException("uSync.Publisher.sln");
+    }
+}
+
+[CollectionDefinition(Name)]
+public class SitesCollection : ICollectionFixture<SitesFixture>
+{
+    public const string Name = "sites";
+}
