@@ -54,6 +54,7 @@ public sealed class SitesFixture : IAsyncLifetime
     {
         var data = DataFolder(name);
         if (Directory.Exists(data)) Directory.Delete(data, true);
+        Directory.CreateDirectory(Path.GetDirectoryName(data)!);
 
         var info = new ProcessStartInfo("bash", [Path.Combine(Root, "site", "start.sh"), port.ToString(), name, .. environment])
         {
@@ -63,8 +64,9 @@ public sealed class SitesFixture : IAsyncLifetime
         info.Environment["NOBUILD"] = "1";
 
         var process = System.Diagnostics.Process.Start(info) ?? throw new InvalidOperationException("cannot start " + name);
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
+        var log = TextWriter.Synchronized(new StreamWriter(data + ".log") { AutoFlush = true });
+        process.OutputDataReceived += (_, e) => log.WriteLine(e.Data);
+        process.ErrorDataReceived += (_, e) => log.WriteLine(e.Data);
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         _processes.Add(process);
@@ -74,7 +76,7 @@ public sealed class SitesFixture : IAsyncLifetime
         var timer = Stopwatch.StartNew();
         while (timer.Elapsed < TimeSpan.FromMinutes(3))
         {
-            if (process.HasExited) throw new InvalidOperationException($"{name} stopped with {process.ExitCode}");
+            if (process.HasExited) throw new InvalidOperationException($"{name} stopped with {process.ExitCode}, see {data}.log");
             try
             {
                 if ((await client.GetStringAsync(status)).Contains("\"Run\"")) return;
