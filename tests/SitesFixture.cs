@@ -3,6 +3,9 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json.Nodes;
+
+using Microsoft.Data.Sqlite;
 
 using Xunit;
 
@@ -118,6 +121,60 @@ public sealed class SitesFixture : IAsyncLifetime
 
         client.DefaultRequestHeaders.Add("Authorization", "Bearer [redacted]");
         return client;
+    }
+
+    /// <summary>
+    ///  a call to the publisher's Management API on the local site, answered as JSON.
+    /// </summary>
+    public async Task<JsonNode?> Publisher(HttpMethod method, string action, object? body = null)
+    {
+        using var request = new HttpRequestMessage(method, "/umbraco/management/api/v1/usync/publisher/" + action);
+        if (body is not null) request.Content = JsonContent.Create(body);
+        using var response = await Local.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{action}: {(int)response.StatusCode} {text}");
+        return string.IsNullOrEmpty(text) ? null : JsonNode.Parse(text);
+    }
+
+    public Task<JsonNode?> Get(string action) => Publisher(HttpMethod.Get, action);
+
+    public Task<JsonNode?> Post(string action, object body) => Publisher(HttpMethod.Post, action, body);
+
+    /// <summary>
+    ///  save a server through the API, as the back office sends it.
+    /// </summary>
+    public Task<JsonNode?> SaveServer(string alias, string url, object? allowedServers = null)
+        => Post("SaveServer", new { alias, name = alias, url, icon = "icon-server", enabled = true, pullEnabled = true, publisherConfig = "", allowedServers = allowedServers ?? Array.Empty<object>() });
+
+    /// <summary>
+    ///  create a media folder through Umbraco's Management API; returns its key.
+    /// </summary>
+    public async Task<Guid> CreateMediaFolder(string name, Guid? parent = null)
+    {
+        var key = Guid.NewGuid();
+        var response = await Local.PostAsJsonAsync("/umbraco/management/api/v1/media", new
+        {
+            id = key,
+            mediaType = new { id = "f38bd2d7-65d0-48e6-95dc-87ce06ec2d3d" },
+            parent = parent is null ? null : new { id = parent },
+            values = Array.Empty<object>(),
+            variants = new[] { new { culture = (string?)null, segment = (string?)null, name } },
+        });
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return key;
+    }
+
+    /// <summary>
+    ///  a scalar read from a site's SQLite database.
+    /// </summary>
+    public static object? QueryDb(string site, string sql)
+    {
+        var db = Path.Combine(DataFolder(site), "umbraco", "Data", "Umbraco.sqlite.db");
+        using var connection = new SqliteConnection($"Data Source={db};Mode=ReadOnly;Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        return command.ExecuteScalar();
     }
 
     private static string FindRoot()

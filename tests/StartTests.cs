@@ -1,5 +1,3 @@
-using Microsoft.Data.Sqlite;
-
 using Xunit;
 
 namespace uSync.Publisher.Tests;
@@ -17,11 +15,6 @@ public class StartTests(SitesFixture sites)
         var status = await client.GetStringAsync($"{sites.LocalUrl}/umbraco/management/api/v1/server/status");
         Assert.Contains("\"Run\"", status);
 
-        var db = Path.Combine(SitesFixture.DataFolder("test-local"), "umbraco", "Data", "Umbraco.sqlite.db");
-        using var connection = new SqliteConnection($"Data Source={db};Mode=ReadOnly");
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = "SELECT count(*) FROM sqlite_master WHERE type='table' AND name='uSyncPublisherServerConfig'";
-        Assert.Equal(1L, command.ExecuteScalar());
+        Assert.Equal(1L, SitesFixture.QueryDb("test-local", "SELECT count(*) FROM sqlite_master WHERE type='table' AND name='uSyncPublisherServerConfig'"));
     }
 }
