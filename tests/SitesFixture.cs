@@ -28,6 +28,11 @@ public sealed class SitesFixture : IAsyncLifetime
     public string RemoteUrl => $"http://127.0.0.1:{RemotePort}";
 
     /// <summary>
+    ///  the remote's receive API (HMAC-signed calls).
+    /// </summary>
+    public string RemoteReceive => RemoteUrl + "/umbraco/uSyncReceive";
+
+    /// <summary>
     ///  a back-office client for the local site (logged in as the admin user).
     /// </summary>
     public HttpClient Local { get; private set; } = null!;
@@ -35,7 +40,8 @@ public sealed class SitesFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await Task.WhenAll(
-            StartSite(LocalPort, "test-local"),
+            // the server "wrongkey" signs its calls with a key that no site knows.
+            StartSite(LocalPort, "test-local", "uSync__Publisher__Servers__wrongkey__AppKey=" + Convert.ToBase64String(new byte[32])),
             StartSite(RemotePort, "test-remote", "uSync__Publisher__Settings__IncomingEnabled=true"));
 
         Local = await LoginAsync(LocalUrl);

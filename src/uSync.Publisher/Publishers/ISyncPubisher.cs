@@ -1,4 +1,3 @@
-using uSync.Publisher.Controllers.Settings.Models;
 using uSync.Publisher.Models;
 
 namespace uSync.Publisher.Publishers;
@@ -29,21 +28,6 @@ public interface ISyncPubisher
     string? ConfigElement { get; }
 
     /// <summary>
-    ///  the pipeline processor that runs this publisher's strategies
-    /// </summary>
-    string Processor { get; }
-
-    /// <summary>
-    ///  the strategy used for a publish mode
-    /// </summary>
-    string GetStrategy(PublishMode mode);
-
-    /// <summary>
-    ///  is the publisher ready to publish to the server
-    /// </summary>
-    Task<bool> IsEnabled(string target);
-
-    /// <summary>
     ///  status of the server with this alias
     /// </summary>
     Task<SyncServerStatus> GetServerStatus(string serverAlias);
@@ -52,14 +36,4 @@ public interface ISyncPubisher
     ///  status of the server at this url
     /// </summary>
     Task<SyncServerStatus> GetServerStatusByUrl(string serverUrl);
-
-    /// <summary>
-    ///  clean up what a publish left on the server
-    /// </summary>
-    Task<bool> Clean(Guid id, string server);
-
-    /// <summary>
-    ///  the server list of a remote site
-    /// </summary>
-    Task<SyncSettingsRequestModel> GetSettings(string serverUrl);
 }

@@ -93,8 +93,7 @@ public class uSyncPublishSetupApiController : Controller
     ///  Get all the servers currenlty installed on this envionment
     /// </summary>
     [Authorize(AuthenticationSchemes = "uSyncPublisherAuth")]
-    [HttpGet]
-    
+    [HttpGet("GetSettings")]
     public async Task<SyncSettingsRequestModel> GetSettings()
     {
         var request = new SyncSettingsRequestModel() { Servers = [] };
