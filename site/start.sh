@@ -20,11 +20,11 @@ if [ "${NOBUILD:-}" != 1 ]; then
   flock "$ROOT/sites/.build.lock" dotnet build "$SITE/uSync.Publisher.Site.csproj" -c "$CONFIG" -v q -nologo >&2
 fi
 
-# The content root holds the settings (linked to site/, so edits apply to every instance) and the data.
+# The content root holds a copy of the settings (made at each start, since Umbraco writes its Id into it) and the data.
 mkdir -p "$DATA/wwwroot/media" "$DATA/umbraco/Data"
 # An empty SQLite file lets the unattended install start at once (without it Umbraco waits ~5 s for the database).
 [ -e "$DATA/umbraco/Data/Umbraco.sqlite.db" ] || : > "$DATA/umbraco/Data/Umbraco.sqlite.db"
-for f in "$SITE"/appsettings.json "$SITE"/appsettings.*.json; do [ -e "$f" ] || continue; ln -sf "$f" "$DATA/$(basename "$f")"; done
+for f in "$SITE"/appsettings.json "$SITE"/appsettings.*.json; do [ -e "$f" ] || continue; cp "$f" "$DATA/$(basename "$f")"; done
 
 cd "$DATA"
 exec env ASPNETCORE_ENVIRONMENT="${ASPNETCORE_ENVIRONMENT:-Development}" \

@@ -37,6 +37,16 @@ public sealed class SitesFixture : IAsyncLifetime
     /// </summary>
     public HttpClient Local { get; private set; } = null!;
 
+    /// <summary>
+    ///  a back-office client for the remote site.
+    /// </summary>
+    public HttpClient Remote { get; private set; } = null!;
+
+    /// <summary>
+    ///  the document type made alike on both sites (title and image properties).
+    /// </summary>
+    public static readonly Guid PageType = Guid.Parse("aaaaaaaa-1111-4000-8000-000000000001");
+
     public async Task InitializeAsync()
     {
         await Task.WhenAll(
@@ -45,6 +55,13 @@ public sealed class SitesFixture : IAsyncLifetime
             StartSite(RemotePort, "test-remote", "uSync__Publisher__Settings__IncomingEnabled=true"));
 
         Local = await LoginAsync(LocalUrl);
+        Remote = await LoginAsync(RemoteUrl);
+
+        // one document type alike on both sites, the admins may push and pull, the remote is a server here.
+        await SiteContent.CreateDocumentType(Local, PageType, "testPage");
+        await SiteContent.CreateDocumentType(Remote, PageType, "testPage");
+        await SiteContent.GrantPublisherPermissions(Local);
+        await SaveServer("remote", RemoteUrl + "/umbraco");
     }
 
     public Task DisposeAsync()
@@ -169,6 +186,35 @@ public sealed class SitesFixture : IAsyncLifetime
         Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
         return key;
     }
+
+    /// <summary>
+    ///  create a pipeline for a strategy of the publisher, set its options and process it
+    ///  a step at a time until it completes or fails; answers the last state.
+    /// </summary>
+    public async Task<JsonNode> RunPipeline(string strategy, object options, HttpClient? client = null)
+    {
+        client ??= Local;
+        var pipeline = await client.Send(HttpMethod.Post, "processing/create", new { processor = "PublisherPipeline", strategy });
+        var id = (string)pipeline!["id"]!;
+        await client.Send(HttpMethod.Post, $"processing/{id}/options", options);
+
+        for (var i = 0; i < 100; i++)
+        {
+            pipeline = await client.Send(HttpMethod.Post, $"processing/{id}/process");
+            if ((string)pipeline!["status"]! is "Completed" or "Failed") break;
+        }
+        return pipeline!;
+    }
+
+    /// <summary>
+    ///  the options of a push or pull of documents (with their children and media).
+    /// </summary>
+    public static object DocumentOptions(string mode, string server, params Guid[] keys) => new
+    {
+        mode, server, entityType = "document",
+        items = keys.Select(x => new { udi = $"umb://document/{x:N}" }),
+        publisherOptions = new { includeChildren = true, includeMedia = true },
+    };
 
     /// <summary>
     ///  a scalar read from a site's SQLite database.

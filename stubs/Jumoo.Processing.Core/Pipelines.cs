@@ -11,7 +11,16 @@ public enum PipelineStatus
 {
     Created,
     Completed,
-    Failed
+    Failed,
+
+    /// <summary>Some steps have run; more remain.</summary>
+    Processing,
+
+    /// <summary>Posted to the background runner, waiting for its schedule.</summary>
+    Scheduled,
+
+    /// <summary>Posted to the background runner, running by itself.</summary>
+    Background
 }
 
 /// <summary>The running state of a pipeline.</summary>
@@ -21,6 +30,18 @@ public class PipelineState
 
     /// <summary>The request for the step that runs next.</summary>
     public IProcessingRequest? CurrentRequest { get; set; }
+
+    /// <summary>Index (in its action's steps) of the step that runs next.</summary>
+    public int StepIndex { get; set; }
+
+    /// <summary>Alias of the step that runs next.</summary>
+    public string? Step { get; set; }
+
+    /// <summary>The last step's message.</summary>
+    public string? Message { get; set; }
+
+    /// <summary>When a background pipeline carries on (null: at once).</summary>
+    public DateTime? Schedule { get; set; }
 }
 
 /// <summary>A pipeline: a strategy run by a processor, with its options, state and results.</summary>
@@ -76,9 +97,17 @@ public abstract class PipelineProcessorBase
     /// <summary>Creates a new pipeline for the strategy.</summary>
     public abstract Task<IPipeline> Create(string strategy);
 
-    /// <summary>Folds a step's response into the pipeline.</summary>
+    /// <summary>Folds a step's response into the pipeline (its results are merged into the pipeline's).</summary>
     public virtual Task<IPipeline> ProcessResults(IPipeline pipeline, IProcessingResponse response)
-        => Task.FromResult(pipeline);
+    {
+        pipeline.Results ??= new();
+        foreach (var (key, value) in response.Results ?? [])
+        {
+            if (value is not null) pipeline.Results.Results[key] = value;
+        }
+
+        return Task.FromResult(pipeline);
+    }
 
     /// <summary>Completes the options chosen in the back office.</summary>
     public virtual Task<IProcessingOptions> UpdateOptions(IProcessingOptions processingOptions)

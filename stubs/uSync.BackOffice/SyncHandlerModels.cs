@@ -11,8 +11,8 @@ public enum HandlerActions
 }
 
 /// <summary>Finds the handler for an entity type in a handler set.</summary>
-public class SyncHandlerService
+public class SyncHandlerService(SyncHandlerFactory handlerFactory)
 {
     public ISyncHandler? GetHandler(string entityType, string handlerSet, HandlerActions action)
-        => throw new NotImplementedException("issue 5");
+        => handlerFactory.GetValidHandlerByEntityType(entityType, new SyncHandlerOptions { Set = handlerSet });
 }

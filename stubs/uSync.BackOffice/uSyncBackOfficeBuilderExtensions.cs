@@ -1,6 +1,7 @@
-// Stand-in for uSync.BackOffice (uSync's back-office library): registers its services and maps the SyncHub, as uSync does when it starts.
+// Stand-in for uSync.BackOffice (uSync's back-office library): registers its services (file service, serializers, the document, media and dictionary handlers) and maps the SyncHub, as uSync does when it starts.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 
 using Umbraco.Cms.Core.Composing;
 using Umbraco.Cms.Core.DependencyInjection;
@@ -9,9 +10,11 @@ using Umbraco.Cms.Web.Common.ApplicationBuilder;
 using uSync.BackOffice.Hubs;
 using uSync.BackOffice.Services;
 using uSync.BackOffice.SyncHandlers;
+using uSync.BackOffice.SyncHandlers.Handlers;
 using uSync.BackOffice.SyncHandlers.Models;
 using uSync.Core.Serialization;
 using uSync.Core.Serialization.Serializers;
+using uSync.Expansions.PublishedContent;
 
 namespace uSync.BackOffice;
 
@@ -30,6 +33,10 @@ public static class uSyncBackOfficeBuilderExtensions
         builder.Services.AddSingleton<ISyncSerializerBase>(sp => sp.GetRequiredService<MediaSerializer>());
         builder.Services.AddSingleton<SyncSerializerCollection>();
 
+        builder.Services.TryAddSingleton<PublishedContentSerializer>();
+        builder.Services.AddSingleton<ISyncHandler, DictionaryHandler>();
+        builder.Services.AddSingleton<ISyncHandler, MediaHandler>();
+        builder.Services.AddSingleton<ISyncHandler, PublishedContentHandler>();
         builder.Services.AddSingleton<SyncHandlerFactory>();
         builder.Services.AddSingleton<SyncHandlerService>();
 

@@ -104,7 +104,11 @@ public class SyncPublishResponse
     public Guid Id { get; set; }
     public bool Success { get; set; }
     public string Message { get; set; } = string.Empty;
-    public IEnumerable<SyncItem> Items { get; set; } = [];
+
+    /// <summary>
+    ///  the items a step worked out (null when the step does not change the list)
+    /// </summary>
+    public IEnumerable<SyncItem>? Items { get; set; }
     public IList<uSyncAction> Actions { get; set; } = [];
     public string NextFolder { get; set; } = string.Empty;
     public bool ResetPaging { get; set; }
@@ -146,7 +150,11 @@ public class PublisherActionResult
     public int StepIndex { get; set; }
     public bool NextStepIsFirstRemote { get; set; }
     public bool ResetActions { get; set; }
-    public IEnumerable<SyncItem> Items { get; set; } = [];
+
+    /// <summary>
+    ///  the items a step worked out (null when the step does not change the list)
+    /// </summary>
+    public IEnumerable<SyncItem>? Items { get; set; }
     public IList<uSyncAction>? Actions { get; set; }
     public SyncStepsProgress? Progress { get; set; }
     public SyncErrorView? Error { get; set; }
