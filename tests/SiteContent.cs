@@ -91,9 +91,9 @@ public static class SiteContent
     /// <summary>
     ///  a published document of the test type; returns its key.
     /// </summary>
-    public static async Task<Guid> CreatePublishedDocument(HttpClient client, Guid documentType, string name, string title, Guid? parent = null, Guid? image = null)
+    public static async Task<Guid> CreatePublishedDocument(HttpClient client, Guid documentType, string name, string title, Guid? parent = null, Guid? image = null, Guid? key = null)
     {
-        var key = Guid.NewGuid();
+        key ??= Guid.NewGuid();
         var values = new List<object> { new { alias = "title", value = (object)title } };
         if (image is not null)
             values.Add(new { alias = "image", value = (object)new[] { new { key = Guid.NewGuid(), mediaKey = image, mediaTypeAlias = "Image", crops = Array.Empty<object>() } } });
@@ -105,6 +105,20 @@ public static class SiteContent
             variants = new[] { new { culture = (string?)null, segment = (string?)null, name } },
         });
         await client.Send(HttpMethod.Put, $"document/{key}/publish", new { publishSchedules = new[] { new { culture = (string?)null } } });
+        return key.Value;
+    }
+
+    /// <summary>
+    ///  a dictionary item with an en-US translation; returns its key.
+    /// </summary>
+    public static async Task<Guid> CreateDictionaryItem(HttpClient client, string name, string translation, Guid? parent = null)
+    {
+        var key = Guid.NewGuid();
+        await client.Send(HttpMethod.Post, "dictionary", new
+        {
+            id = key, name, parent = parent is null ? null : new { id = parent },
+            translations = new[] { new { isoCode = "en-US", translation } },
+        });
         return key;
     }
 

@@ -191,7 +191,7 @@ public sealed class SitesFixture : IAsyncLifetime
     ///  create a pipeline for a strategy of the publisher, set its options and process it
     ///  a step at a time until it completes or fails; answers the last state.
     /// </summary>
-    public async Task<JsonNode> RunPipeline(string strategy, object options, HttpClient? client = null)
+    public async Task<JsonNode> RunPipeline(string strategy, object options, HttpClient? client = null, params string[] until)
     {
         client ??= Local;
         var pipeline = await client.Send(HttpMethod.Post, "processing/create", new { processor = "PublisherPipeline", strategy });
@@ -201,7 +201,8 @@ public sealed class SitesFixture : IAsyncLifetime
         for (var i = 0; i < 100; i++)
         {
             pipeline = await client.Send(HttpMethod.Post, $"processing/{id}/process");
-            if ((string)pipeline!["status"]! is "Completed" or "Failed") break;
+            var status = (string)pipeline!["status"]!;
+            if (status is "Completed" or "Failed" || until.Contains(status)) break;
         }
         return pipeline!;
     }
@@ -209,11 +210,15 @@ public sealed class SitesFixture : IAsyncLifetime
     /// <summary>
     ///  the options of a push or pull of documents (with their children and media).
     /// </summary>
-    public static object DocumentOptions(string mode, string server, params Guid[] keys) => new
+    public static object DocumentOptions(string mode, string server, params Guid[] keys)
+        => Options(mode, server, "document", keys);
+
+    public static object Options(string mode, string server, string entityType, Guid[] keys, bool createRestorePoint = false, Dictionary<string, string>? custom = null) => new
     {
-        mode, server, entityType = "document",
-        items = keys.Select(x => new { udi = $"umb://document/{x:N}" }),
-        publisherOptions = new { includeChildren = true, includeMedia = true },
+        mode, server, entityType,
+        items = keys.Select(x => new { udi = $"umb://{entityType}/{x:N}" }),
+        publisherOptions = new { includeChildren = true, includeMedia = true, createRestorePoint },
+        custom = custom ?? [],
     };
 
     /// <summary>

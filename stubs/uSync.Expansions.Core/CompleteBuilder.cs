@@ -4,12 +4,15 @@ using Microsoft.Extensions.DependencyInjection;
 using Umbraco.Cms.Core.DependencyInjection;
 using Umbraco.Cms.Core.Notifications;
 
+using Jumoo.Processing.Core.Processing;
+
 using uSync.Expansions.Core.Authorization;
 using uSync.Expansions.Core.Configuration;
 using uSync.Expansions.Core.ItemManagers;
 using uSync.Expansions.Core.Licencing;
 using uSync.Expansions.Core.Migrations;
 using uSync.Expansions.Core.Physical;
+using uSync.Expansions.Core.Restore;
 using uSync.Expansions.Core.Services;
 using uSync.Expansions.PublishedContent;
 
@@ -36,6 +39,7 @@ public static class uSyncCompleteBuilderExtensions
         builder.Services.AddSingleton<PublishedContentSerializer>();
 
         builder.WithCollectionBuilder<SyncItemManagerCollectionBuilder>();
+        builder.ProcessingStrategies().Add<CreateRestorePointStrategy>();
 
         builder.uSyncMigrations();
         builder.AddNotificationAsyncHandler<UmbracoApplicationStartingNotification, uSyncMigrationRunner>();

@@ -51,8 +51,10 @@ namespace uSync.Expansions.Core.Restore
 
 namespace uSync.Expansions.Core.Restore.Strategies.Models
 {
-    /// <summary>Options of the restore-points pipeline when it creates a restore point.</summary>
-    public class RestorePointProcessingOptions : IProcessingOptions
+    using uSync.Expansions.Core.Strategies.Models;
+
+    /// <summary>Options of the restore-points pipeline when it creates a restore point (of the items, or of the whole content tree when none are given).</summary>
+    public class RestorePointProcessingOptions : SyncPackProcessingOptions
     {
         public string Title { get; set; } = string.Empty;
         public string Source { get; set; } = string.Empty;
