@@ -43,8 +43,9 @@ public static class SiteContent
     /// <summary>
     ///  a document type with a text property "title" and a media picker "image", allowed at root and below itself.
     /// </summary>
-    public static async Task CreateDocumentType(HttpClient client, Guid key, string alias)
+    public static async Task CreateDocumentType(HttpClient client, Guid key, string alias, params (string Alias, string DataType)[] properties)
     {
+        if (properties.Length == 0) properties = [("title", TextString), ("image", MediaPicker)];
         var group = Guid.NewGuid();
         object Property(string propertyAlias, string dataType, int sortOrder) => new
         {
@@ -59,7 +60,7 @@ public static class SiteContent
             variesBySegment = false, isElement = false, allowedInLibrary = false, allowedTemplates = Array.Empty<object>(),
             cleanup = new { preventCleanup = false }, allowedDocumentTypes = Array.Empty<object>(), compositions = Array.Empty<object>(),
             containers = new[] { new { id = group, name = "Content", type = "Group", sortOrder = 0 } },
-            properties = new[] { Property("title", TextString, 0), Property("image", MediaPicker, 1) },
+            properties = properties.Select((x, i) => Property(x.Alias, x.DataType, i)),
         });
 
         var model = (await client.Send(HttpMethod.Get, "document-type/" + key))!.AsObject();

@@ -6,6 +6,9 @@ using System.Text;
 using System.Text.Json.Nodes;
 
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+
+using uSync.Publisher.Configuration;
 
 using Xunit;
 
@@ -43,6 +46,11 @@ public sealed class SitesFixture : IAsyncLifetime
     public HttpClient Remote { get; private set; } = null!;
 
     /// <summary>
+    ///  a third copy of the site, run in the test process, with the remote as its server "remote".
+    /// </summary>
+    public InProcessSite InProcess { get; } = new();
+
+    /// <summary>
     ///  the document type made alike on both sites (title and image properties).
     /// </summary>
     public static readonly Guid PageType = Guid.Parse("aaaaaaaa-1111-4000-8000-000000000001");
@@ -51,7 +59,8 @@ public sealed class SitesFixture : IAsyncLifetime
     {
         await Task.WhenAll(
             // the server "wrongkey" signs its calls with a key that no site knows.
-            StartSite(LocalPort, "test-local", "uSync__Publisher__Servers__wrongkey__AppKey=" + Convert.ToBase64String(new byte[32])),
+            StartSite(LocalPort, "test-local", "uSync__Publisher__Servers__wrongkey__AppKey=" + Convert.ToBase64String(new byte[32]),
+                "uSync__Publisher__Settings__CleanReports=false"),
             StartSite(RemotePort, "test-remote", "uSync__Publisher__Settings__IncomingEnabled=true"));
 
         Local = await LoginAsync(LocalUrl);
@@ -62,10 +71,13 @@ public sealed class SitesFixture : IAsyncLifetime
         await SiteContent.CreateDocumentType(Remote, PageType, "testPage");
         await SiteContent.GrantPublisherPermissions(Local);
         await SaveServer("remote", RemoteUrl + "/umbraco");
+
+        InProcess.Services.GetRequiredService<SyncPublishConfigService>().SaveServer(new SyncPublishServer { Alias = "remote", Name = "remote", Url = RemoteUrl + "/umbraco" });
     }
 
     public Task DisposeAsync()
     {
+        InProcess.Dispose();
         foreach (var process in _processes)
         {
             if (!process.HasExited) process.Kill(true);

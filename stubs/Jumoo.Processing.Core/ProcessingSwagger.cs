@@ -1,9 +1,8 @@
 // Stand-in for Jumoo.Processing.Core (the maker's processing library): puts a processor's options type into an OpenAPI document.
 using System.Reflection;
 
+using Microsoft.AspNetCore.OpenApi;
 using Microsoft.OpenApi;
-
-using Swashbuckle.AspNetCore.SwaggerGen;
 
 namespace Jumoo.Processing.Core.Configuration;
 
@@ -15,15 +14,15 @@ public class ProcessingSwaggerAttribute(string documentName) : Attribute
 }
 
 /// <summary>Adds the schema of <typeparamref name="TOptions"/> to the document its ProcessingSwagger attribute names.</summary>
-public class ProcessingTypeBasedDocumentFilter<TOptions> : IDocumentFilter
+public class ProcessingTypeBasedDocumentFilter<TOptions> : IOpenApiDocumentTransformer
 {
     /// <inheritdoc/>
-    public void Apply(OpenApiDocument swaggerDoc, DocumentFilterContext context)
+    public async Task TransformAsync(OpenApiDocument document, OpenApiDocumentTransformerContext context, CancellationToken cancellationToken)
     {
         var documentName = typeof(TOptions).GetCustomAttribute<ProcessingSwaggerAttribute>()?.DocumentName;
         if (documentName is not null && !documentName.Equals(context.DocumentName, StringComparison.OrdinalIgnoreCase))
             return;
 
-        context.SchemaGenerator.GenerateSchema(typeof(TOptions), context.SchemaRepository);
+        document.AddComponent(typeof(TOptions).Name, await context.GetOrCreateSchemaAsync(typeof(TOptions), null, cancellationToken));
     }
 }

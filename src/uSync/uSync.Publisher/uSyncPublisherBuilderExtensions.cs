@@ -14,6 +14,7 @@ using Microsoft.OpenApi;
 
 using Swashbuckle.AspNetCore.SwaggerGen;
 
+using Umbraco.Cms.Api.Common.OpenApi;
 using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.Composing;
 using Umbraco.Cms.Core.DependencyInjection;
@@ -175,17 +176,23 @@ namespace uSync.Publisher
         private static IUmbracoBuilder ConfigurePublisherOpenApi(
             this IUmbracoBuilder builder)
         {
-            builder.Services.ConfigureSwaggerGen(options =>
-            {
-                options.SwaggerDoc(uSyncPublisher.ApiName, new OpenApiInfo
+            builder.AddBackOfficeOpenApiDocument(uSyncPublisher.ApiName, document => document
+                .WithTitle($"uSync.Publisher Management Api")
+                .ConfigureOpenApiOptions(options =>
                 {
-                    Title = $"uSync.Publisher Management Api",
-                    Version = "Latest",
-                    Description = "API Access to uSync.Publisher operations.",
-                });
+                    options.AddDocumentTransformer((doc, _, _) =>
+                    {
+                        doc.Info = new OpenApiInfo
+                        {
+                            Title = $"uSync.Publisher Management Api",
+                            Version = "Latest",
+                            Description = "API Access to uSync.Publisher operations.",
+                        };
+                        return Task.CompletedTask;
+                    });
 
-                options.DocumentFilter<Jumoo.Processing.Core.Configuration.ProcessingTypeBasedDocumentFilter<PublisherProcessingOptions>>();
-            });
+                    options.AddDocumentTransformer<Jumoo.Processing.Core.Configuration.ProcessingTypeBasedDocumentFilter<PublisherProcessingOptions>>();
+                }));
 
             return builder;
         }
