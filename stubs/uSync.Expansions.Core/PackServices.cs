@@ -1,6 +1,7 @@
 // Stand-in for uSync.Expansions.Core (the maker's shared library for the paid uSync add-ons): the pack engine (export, zip, report, import, media and website files).
 using System.IO.Compression;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 using Microsoft.Extensions.Hosting;
@@ -26,7 +27,7 @@ namespace uSync.Expansions.Core.Services;
 ///  the report in _report/ and the import results in _import/. Export, report and import work a page of one
 ///  handler folder per call and answer the next folder (NextFolder) until the last is done (AllPagesProcessed).
 /// </summary>
-public class SyncPackService(
+public partial class SyncPackService(
     SyncHandlerFactory handlerFactory,
     SyncPackFileService packFileService,
     IMediaService mediaService,
@@ -124,7 +125,19 @@ public class SyncPackService(
         => Task.FromResult(Zip(files.Where(mediaFileManager.FileSystem.FileExists)
             .Select(x => ($"{MediaHandler.MediaFilesFolder}/{x}", (Func<Stream>)(() => mediaFileManager.FileSystem.OpenFile(x))))));
 
-    public Task<IEnumerable<string>> GetInlineMediaFilesAsync(string folder) => Task.FromResult<IEnumerable<string>>([]);
+    /// <summary>Media files that the pack's items point at inline ("/media/..."), which neither the pack nor the site has.</summary>
+    public Task<IEnumerable<string>> GetInlineMediaFilesAsync(string folder)
+    {
+        var files = Directory.Exists(folder) ? Directory.GetFiles(folder, "*.config", SearchOption.AllDirectories) : [];
+        var paths = files.SelectMany(x => InlineMedia().Matches(File.ReadAllText(x)).Select(m => mediaFileManager.FileSystem.GetRelativePath(m.Value)))
+            .Distinct()
+            .Where(x => !File.Exists(Path.Combine(folder, MediaHandler.MediaFilesFolder, x)) && !mediaFileManager.FileSystem.FileExists(x))
+            .ToList();
+        return Task.FromResult<IEnumerable<string>>(paths);
+    }
+
+    [GeneratedRegex(@"/media/[^""'\s?#)<>]+")]
+    private static partial Regex InlineMedia();
 
     /// <summary>Copies the pack's media files into the site's media file system.</summary>
     public async Task<SyncPackResponse> ImportMediaAsync(SyncPackRequest request)
