@@ -25,9 +25,9 @@ using uSync.Publisher.Extensions;
 using uSync.Publisher.Models;
 using uSync.Publisher.Services;
 using uSync.Publisher.Strategies.Extensions;
+using uSync.Publisher.Strategies.Models;
 
 using Constants = uSync.Publisher.Configuration.Constants;
-using uSync.Publisher.Strategies.Models;
 
 namespace uSync.Publisher.Strategies.Strategy;
 
