@@ -1,9 +1,12 @@
+using System.Net;
+
 using Xunit;
 
 namespace uSync.Publisher.Tests;
 
 /// <summary>
-///  Job 1: Umbraco composes the plug-in and its migration plan creates the server table.
+///  Job 1: Umbraco composes the plug-in and its migration plan creates the server table; a site without
+///  content shows the plug-in's no-nodes page.
 /// </summary>
 [Collection(SitesCollection.Name)]
 public class StartTests(SitesFixture sites)
@@ -16,5 +19,15 @@ public class StartTests(SitesFixture sites)
         Assert.Contains("\"Run\"", status);
 
         Assert.Equal(1L, SitesFixture.QueryDb("test-local", "SELECT count(*) FROM sqlite_master WHERE type='table' AND name='uSyncPublisherServerConfig'"));
+    }
+
+    [Fact]
+    public async Task SiteWithoutContentShowsThePluginsNoNodesPage()
+    {
+        using var client = sites.InProcess.CreateClient();
+        var response = await client.GetAsync("/");
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Contains("This site has no published content yet", await response.Content.ReadAsStringAsync());
     }
 }
