@@ -2,12 +2,18 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 
+using Microsoft.Extensions.DependencyInjection;
+
+using uSync.Core;
+using uSync.Publisher.Models;
+using uSync.Publisher.Services;
+
 using Xunit;
 
 namespace uSync.Publisher.Tests;
 
 /// <summary>
-///  Job 6: pull and push content and media through the processing pipeline.
+///  Job 6: pull and push content and media through the processing pipeline; the system files of a pack.
 /// </summary>
 [Collection(SitesCollection.Name)]
 public class PublishTests(SitesFixture sites)
@@ -84,5 +90,45 @@ public class PublishTests(SitesFixture sites)
 
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains("permission", await response.Content.ReadAsStringAsync());
+    }
+
+    private static string WriteSystemFile(string contentRoot)
+    {
+        var name = $"App_Plugins/systemTest/{Guid.NewGuid():N}.js";
+        Directory.CreateDirectory(Path.Combine(contentRoot, "App_Plugins", "systemTest"));
+        File.WriteAllText(Path.Combine(contentRoot, name), "export const system = true;");
+        return name;
+    }
+
+    [Fact]
+    public async Task PullExportSystemHashesTheSystemFilesIntoThePack()
+    {
+        var name = WriteSystemFile(SitesFixture.DataFolder("test-remote"));
+        var id = Guid.NewGuid();
+
+        var response = await Hmac.SendAsync(HttpMethod.Post, sites.RemoteReceive + "/uSyncReceiveApi/PullExportSystem", $$"""{"id":"{{id}}"}""");
+
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        var pack = Path.Combine(SitesFixture.DataFolder("test-remote"), "umbraco", "Data", "TEMP", "uSync", "receive", id.ToString());
+        Assert.Contains(Directory.GetFiles(pack), x => File.ReadAllText(x).Contains(name));
+    }
+
+    [Fact]
+    public async Task TheSystemFileReportListsTheFilesTheSiteLacks()
+    {
+        // the report and list endpoints are behind the licence gate, so through the service as the site registers it.
+        var service = sites.InProcess.Services.GetRequiredService<SyncPublishService>();
+        var name = WriteSystemFile(InProcessSite.Folder);
+        var request = new SyncPublishRequest(Guid.NewGuid());
+        await service.HashSystemFiles(request);
+
+        Assert.Empty(await service.GetRequiredSystemFileNames(request));
+        Assert.Empty((await service.ReportSystemChanges(request)).Actions);
+
+        File.Delete(Path.Combine(InProcessSite.Folder, name));
+
+        Assert.Equal([name], await service.GetRequiredSystemFileNames(request));
+        var action = Assert.Single((await service.ReportSystemChanges(request)).Actions);
+        Assert.Equal((name, ChangeType.Create), (action.Name, action.Change));
     }
 }

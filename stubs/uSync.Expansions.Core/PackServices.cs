@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using Microsoft.Extensions.Hosting;
 
 using Umbraco.Cms.Core;
+using Umbraco.Cms.Core.Extensions;
 using Umbraco.Cms.Core.IO;
 using Umbraco.Cms.Core.Services;
 
@@ -39,6 +40,7 @@ public partial class SyncPackService(
     private const string _importFolder = "_import";
     private const string _filesFolder = "files";
     private const string _fileHashFile = "filehash.json";
+    private const string _systemHashFile = "systemhash.json";
 
     public async Task<SyncPackResponse> ExportItemsAsync(SyncPackRequest request)
     {
@@ -163,45 +165,59 @@ public partial class SyncPackService(
     public async Task<SyncPackResponse> GenerateFileHashAsync(SyncPackRequest request, SyncPackFileOptions fileOptions)
     {
         if (request.Options.IncludeFiles)
-        {
-            var hashes = fileOptions.Folders.Where(Directory.Exists)
-                .SelectMany(x => Directory.GetFiles(x, "*", SearchOption.AllDirectories))
-                .Select(x => Path.GetRelativePath(fileOptions.RootFolder, x).Replace('\\', '/'))
-                .Where(x => !fileOptions.Exclusions.Any(e => !string.IsNullOrWhiteSpace(e) && x.Contains(e.Trim(), StringComparison.OrdinalIgnoreCase)))
-                .Distinct()
-                .ToDictionary(x => x, x => HashFile(Path.Combine(fileOptions.RootFolder, x)));
-            await SyncPackFileService.SaveJsonAsync(request.Folder, _fileHashFile, hashes);
-        }
+            await SaveFileHashesAsync(request.Folder, _fileHashFile, fileOptions.RootFolder, fileOptions.Folders, fileOptions.Exclusions);
 
         return Done(request);
     }
 
-    public Task<SyncPackResponse> GenerateSystemFileHashAsync(SyncPackRequest request, SyncPackFileOptions fileOptions) => Task.FromResult(Done(request));
-
-    /// <summary>The hashed files of the pack that the site lacks or holds with other content.</summary>
-    public async Task<IEnumerable<string>> GetRequiredWebsiteFileNames(string folder)
+    /// <summary>Hashes the files under the system folders (site-relative, e.g. ~/App_Plugins) into systemhash.json.</summary>
+    public async Task<SyncPackResponse> GenerateSystemFileHashAsync(SyncPackRequest request, SyncPackFileOptions fileOptions)
     {
-        var hashes = await SyncPackFileService.LoadJsonAsync<Dictionary<string, string>>(folder, _fileHashFile) ?? [];
-        return hashes.Where(x => HashFile(SitePath(x.Key)) != x.Value).Select(x => x.Key).ToList();
+        await SaveFileHashesAsync(request.Folder, _systemHashFile, hostEnvironment.ContentRootPath,
+            fileOptions.Folders.Select(hostEnvironment.MapPathContentRoot), fileOptions.Exclusions);
+        return Done(request);
     }
 
-    public Task<IEnumerable<string>> GetRequiredSystemFileNames(string folder) => Task.FromResult<IEnumerable<string>>([]);
+    /// <summary>The hashed files of the pack that the site lacks or holds with other content.</summary>
+    public Task<IEnumerable<string>> GetRequiredWebsiteFileNames(string folder) => GetRequiredFileNames(folder, _fileHashFile);
+
+    /// <summary>The hashed system files of the pack that the site lacks or holds with other content.</summary>
+    public Task<IEnumerable<string>> GetRequiredSystemFileNames(string folder) => GetRequiredFileNames(folder, _systemHashFile);
 
     /// <summary>A zip (in files/) of a page of the site's files.</summary>
     public MemoryStream PackWebsiteFiles(SyncPackRequest request, IEnumerable<string> files)
         => Zip(Page(request, files).Where(x => File.Exists(SitePath(x)))
             .Select(x => ($"{_filesFolder}/{x}", (Func<Stream>)(() => File.OpenRead(SitePath(x))))));
 
-    public async Task<SyncPackResponse> ReportWebsiteFileChangesAsync(SyncPackRequest request)
+    public Task<SyncPackResponse> ReportWebsiteFileChangesAsync(SyncPackRequest request) => ReportFileChangesAsync(request, _fileHashFile);
+
+    public Task<SyncPackResponse> ReportSystemChangesAsync(SyncPackRequest request) => ReportFileChangesAsync(request, _systemHashFile);
+
+    private static async Task SaveFileHashesAsync(string packFolder, string hashFile, string root, IEnumerable<string> folders, List<string> exclusions)
+    {
+        var hashes = folders.Where(Directory.Exists)
+            .SelectMany(x => Directory.GetFiles(x, "*", SearchOption.AllDirectories))
+            .Select(x => Path.GetRelativePath(root, x).Replace('\\', '/'))
+            .Where(x => !exclusions.Any(e => !string.IsNullOrWhiteSpace(e) && x.Contains(e.Trim(), StringComparison.OrdinalIgnoreCase)))
+            .Distinct()
+            .ToDictionary(x => x, x => HashFile(Path.Combine(root, x)));
+        await SyncPackFileService.SaveJsonAsync(packFolder, hashFile, hashes);
+    }
+
+    private async Task<IEnumerable<string>> GetRequiredFileNames(string folder, string hashFile)
+    {
+        var hashes = await SyncPackFileService.LoadJsonAsync<Dictionary<string, string>>(folder, hashFile) ?? [];
+        return hashes.Where(x => HashFile(SitePath(x.Key)) != x.Value).Select(x => x.Key).ToList();
+    }
+
+    private async Task<SyncPackResponse> ReportFileChangesAsync(SyncPackRequest request, string hashFile)
     {
         var response = Done(request);
-        response.Actions = (await GetRequiredWebsiteFileNames(request.Folder))
+        response.Actions = (await GetRequiredFileNames(request.Folder, hashFile))
             .Select(x => new uSyncAction { Name = x, ItemType = "file", Change = File.Exists(SitePath(x)) ? ChangeType.Update : ChangeType.Create, Success = true })
             .ToList();
         return response;
     }
-
-    public Task<SyncPackResponse> ReportSystemChangesAsync(SyncPackRequest request) => Task.FromResult(Done(request));
 
     /// <summary>Copies the pack's website files (files/) into the site.</summary>
     public async Task<SyncPackResponse> ImportWebsiteFiles(SyncPackRequest request)
