@@ -26,9 +26,6 @@ public class BrowseAndHousekeepingTests(SitesFixture sites)
     private SyncBrowsablePublisherBase Publisher
         => (SyncBrowsablePublisherBase)Service<SyncPublisherFactory>().GetPublisherByAlias("realtime")!;
 
-    private static string PackFolder(string site, Guid id)
-        => Path.Combine(SitesFixture.DataFolder(site), "umbraco", "Data", "TEMP", "uSync", "receive", id.ToString());
-
     [Fact]
     public async Task ThePublisherBrowsesTheRemote()
     {
@@ -65,12 +62,12 @@ public class BrowseAndHousekeepingTests(SitesFixture sites)
     public async Task CleanRemovesThePackFolder()
     {
         var id = Guid.NewGuid();
-        Directory.CreateDirectory(Path.Combine(PackFolder("test-remote", id), "Content"));
+        Directory.CreateDirectory(Path.Combine(SitesFixture.PackFolder("test-remote", id), "Content"));
 
         var response = await Hmac.SendAsync(HttpMethod.Post, sites.RemoteReceive + "/uSyncReceiveApi/Clean", $$"""{"id":"{{id}}"}""");
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        Assert.False(Directory.Exists(PackFolder("test-remote", id)));
+        Assert.False(Directory.Exists(SitesFixture.PackFolder("test-remote", id)));
     }
 
     [Fact]
@@ -78,13 +75,13 @@ public class BrowseAndHousekeepingTests(SitesFixture sites)
     {
         var id = Guid.NewGuid();
         foreach (var site in new[] { "test-remote", "test-local" })
-            Directory.CreateDirectory(Path.Combine(PackFolder(site, id), "_report"));
+            Directory.CreateDirectory(Path.Combine(SitesFixture.PackFolder(site, id), "_report"));
 
         await Hmac.SendAsync(HttpMethod.Post, sites.RemoteReceive + "/uSyncReceiveApi/CleanReportFolder", $$"""{"id":"{{id}}"}""");
         await Hmac.SendAsync(HttpMethod.Post, sites.LocalUrl + "/umbraco/uSyncReceive/uSyncReceiveApi/CleanReportFolder", $$"""{"id":"{{id}}"}""");
 
-        Assert.False(Directory.Exists(Path.Combine(PackFolder("test-remote", id), "_report")));
-        Assert.True(Directory.Exists(Path.Combine(PackFolder("test-local", id), "_report"))); // CleanReports is off there
+        Assert.False(Directory.Exists(Path.Combine(SitesFixture.PackFolder("test-remote", id), "_report")));
+        Assert.True(Directory.Exists(Path.Combine(SitesFixture.PackFolder("test-local", id), "_report"))); // CleanReports is off there
     }
 
     [Fact]

@@ -109,8 +109,7 @@ public class PublishTests(SitesFixture sites)
         var response = await Hmac.SendAsync(HttpMethod.Post, sites.RemoteReceive + "/uSyncReceiveApi/PullExportSystem", $$"""{"id":"{{id}}"}""");
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-        var pack = Path.Combine(SitesFixture.DataFolder("test-remote"), "umbraco", "Data", "TEMP", "uSync", "receive", id.ToString());
-        Assert.Contains(Directory.GetFiles(pack), x => File.ReadAllText(x).Contains(name));
+        Assert.Contains(Directory.GetFiles(SitesFixture.PackFolder("test-remote", id)), x => File.ReadAllText(x).Contains(name));
     }
 
     [Fact]

@@ -88,6 +88,12 @@ public sealed class SitesFixture : IAsyncLifetime
 
     public static string DataFolder(string name) => Path.Combine(Root, "sites", name);
 
+    /// <summary>
+    ///  the pack folder of a publish on a site (umbraco/Data/TEMP/uSync/receive/{id}).
+    /// </summary>
+    public static string PackFolder(string site, Guid id)
+        => Path.Combine(DataFolder(site), "umbraco", "Data", "TEMP", "uSync", "receive", id.ToString());
+
     private async Task StartSite(int port, string name, params string[] environment)
     {
         var data = DataFolder(name);
