@@ -53,6 +53,7 @@ public class BrowseAndHousekeepingTests(SitesFixture sites)
 
         var entity = JsonNode.Parse(await (await Hmac.SendAsync(HttpMethod.Get, sites.RemoteReceive + $"/uSyncReceiveApi/GetMediaEntity?id={image}")).Content.ReadAsStringAsync())!;
         Assert.Equal("browsed image", (string)entity["name"]!);
+        Assert.Equal("media", (string)entity["localItem"]!["entityType"]!);
 
         var items = await Hmac.SendAsync(HttpMethod.Post, sites.RemoteReceive + "/uSyncReceiveApi/GetMediaItems", $$"""{"udis":["umb://media/{{image:N}}"]}""");
         Assert.Single(XElement.Parse(await items.Content.ReadAsStringAsync()).Elements());

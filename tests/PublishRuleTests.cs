@@ -57,6 +57,7 @@ public class PublishRuleTests
     [InlineData(2, 10, 25, true, 3)]
     [InlineData(0, 10, 10, true, 1)]
     [InlineData(0, 10, 0, true, 1)]
+    [InlineData(0, 0, 25, true, 1)]
     public void PagingCompletesOnTheLastPage(int page, int pageSize, int total, bool complete, int pages)
     {
         var request = new SyncPublishRequest { PageNumber = page, PageSize = pageSize };

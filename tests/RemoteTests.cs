@@ -1,5 +1,16 @@
 using System.Net;
+using System.Text.Encodings.Web;
 using System.Text.Json.Nodes;
+
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+
+using uSync.Publisher.Configuration;
+using uSync.Publisher.Security;
 
 using Xunit;
 
@@ -86,6 +97,41 @@ public class SignatureTests(SitesFixture sites)
         var nonce = Guid.NewGuid().ToString();
         Assert.Equal(HttpStatusCode.OK, (await Hmac.SendAsync(HttpMethod.Get, Enabled, nonce: nonce)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await Hmac.SendAsync(HttpMethod.Get, Enabled, nonce: nonce)).StatusCode);
+    }
+
+    private sealed class Clock : TimeProvider, Microsoft.Extensions.Internal.ISystemClock
+    {
+        public DateTimeOffset Now { get; set; } = DateTimeOffset.UtcNow;
+        public DateTimeOffset UtcNow => Now;
+        public override DateTimeOffset GetUtcNow() => Now;
+    }
+
+    [Fact]
+    public async Task ANonceIsRefusedForAsLongAsItsTimestampIsAccepted()
+    {
+        // the handler as the in-process site builds it, with a clock that the test moves on.
+        var clock = new Clock();
+        using var cache = new MemoryCache(new MemoryCacheOptions { Clock = clock });
+        var options = sites.InProcess.Services.GetRequiredService<IOptionsMonitor<HMACAuthenticationOptions>>();
+        options.Get("clocked").TimeProvider = clock;
+        var header = Hmac.Sign(new HttpRequestMessage(HttpMethod.Get, Enabled), timestamp: clock.Now.ToUnixTimeSeconds()).Headers.Authorization!.ToString();
+
+        async Task<bool> Authenticate()
+        {
+            var handler = new HMACAuthenticationHandler(sites.InProcess.Services.GetRequiredService<SyncPublishConfigService>(), options, NullLoggerFactory.Instance, UrlEncoder.Default, cache);
+            var context = new DefaultHttpContext();
+            context.Request.Method = "GET";
+            context.Request.Scheme = "http";
+            context.Request.Host = new HostString(new Uri(Enabled).Authority);
+            context.Request.Path = new Uri(Enabled).AbsolutePath;
+            context.Request.Headers.Authorization = header;
+            await handler.InitializeAsync(new AuthenticationScheme("clocked", null, typeof(HMACAuthenticationHandler)), context);
+            return (await handler.AuthenticateAsync()).Succeeded;
+        }
+
+        Assert.True(await Authenticate());
+        clock.Now += TimeSpan.FromMinutes(4); // resent within the allowed drift
+        Assert.False(await Authenticate());
     }
 
     [Fact]

@@ -58,9 +58,9 @@ public sealed class SitesFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         await Task.WhenAll(
-            // the server "wrongkey" signs its calls with a key that no site knows.
+            // the server "wrongkey" signs its calls with a key that no site knows; the local site's clock is ahead of UTC.
             StartSite(LocalPort, "test-local", "uSync__Publisher__Servers__wrongkey__AppKey=" + Convert.ToBase64String(new byte[32]),
-                "uSync__Publisher__Settings__CleanReports=false"),
+                "uSync__Publisher__Settings__CleanReports=false", "TZ=Asia/Tokyo"),
             StartSite(RemotePort, "test-remote", "uSync__Publisher__Settings__IncomingEnabled=true"));
 
         Local = await LoginAsync(LocalUrl);

@@ -207,8 +207,8 @@ internal class HMACAuthenticationHandler : AuthenticationHandler<HMACAuthenticat
         }
         else
         {
-            // Add Nonce to cache to prevent replay attacks
-            _memoryCache.Set(parameters.Nonce, parameters.Timestamp, DateTimeOffset.UtcNow.AddSeconds(180));
+            // Add Nonce to cache to prevent replay attacks (for as long as its timestamp is accepted)
+            _memoryCache.Set(parameters.Nonce, parameters.Timestamp, DateTimeOffset.FromUnixTimeSeconds(parameters.Timestamp).Add(Options.AllowedDateDrift));
             _logger.LogTrace("Success: Incoming Token verified [{RequestUri}]", requestUrl);
         }
 

@@ -309,7 +309,7 @@ public class SyncItemBrowserService
                 Id = item.Id.ToString(),
                 Udi = (Udi)item.GetUdi(),
                 Name = item.Name,
-                EntityType = "document",
+                EntityType = "media",
                 AllVariants = new Dictionary<string, uSync.Core.Sync.SyncVariantInfo>()
             }
         };

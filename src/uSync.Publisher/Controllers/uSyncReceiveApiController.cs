@@ -401,6 +401,7 @@ public class uSyncReceiveApiController : Controller
         {
             // its probably on the end of this url.
             idQuery = this.Request.Path.Value?.Split('/').Last();
+            if (!Guid.TryParse(idQuery, out _)) idQuery = null; // no id there either (the action name)
         }
 
         if (!string.IsNullOrWhiteSpace(idQuery))

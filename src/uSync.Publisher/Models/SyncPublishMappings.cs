@@ -65,10 +65,10 @@ public static class SyncPublishRequestMapping
     }
 
     /// <summary>
-    ///  has the last page of items been processed
+    ///  has the last page of items been processed (no page size is one page)
     /// </summary>
     public static bool IsPagingComplete(this SyncPublishRequest request, int total)
-        => (request.PageNumber + 1) * request.PageSize >= total;
+        => request.PageSize <= 0 || (request.PageNumber + 1) * request.PageSize >= total;
 
     /// <summary>
     ///  how many pages the items will take

@@ -37,7 +37,7 @@ public abstract class SyncBrowsingPublisher : SyncPublisherBase, IBrowsingPublis
         SyncServerService serverService,
         SyncPublishConfigService syncPublishConfig,
         IContentService contentService)
-        : base(loggerFactory, logger, serverService, syncPublishConfig, contentService)
+        : base(syncPublishConfig, serverService, loggerFactory, logger)
     {
         BrowserService = browserService;
     }
@@ -51,14 +51,14 @@ public abstract class SyncBrowsingPublisher : SyncPublisherBase, IBrowsingPublis
 
         var url = $"{GetServerEndPoint(target, $"{nameof(GetMediaFolders)}", id)}&page={page}";
 
-        Logger.LogTrace("{id}: Requesting Report from {url}", id, url);
+        _Logger.LogTrace("{id}: Requesting Report from {url}", id, url);
 
         var response = await client.GetAsync(url);
 
         await response.EnsureRemoteResponse();
 
         var json = await response.Content.ReadAsStringAsync();
-        Logger.LogTrace("{id}: Returning Report", id);
+        _Logger.LogTrace("{id}: Returning Report", id);
         return JsonConvert.DeserializeObject<uSyncItemFolder>(json);
     }
 
@@ -71,14 +71,14 @@ public abstract class SyncBrowsingPublisher : SyncPublisherBase, IBrowsingPublis
 
         var url = $"{GetServerEndPoint(target, $"{nameof(GetContentFolders)}", id)}&page={page}";
 
-        Logger.LogTrace("{id}: Requesting Report from {url}", id, url);
+        _Logger.LogTrace("{id}: Requesting Report from {url}", id, url);
 
         var response = await client.GetAsync(url);
 
         await response.EnsureRemoteResponse();
 
         var json = await response.Content.ReadAsStringAsync();
-        Logger.LogTrace("{id}: Returning Report", id);
+        _Logger.LogTrace("{id}: Returning Report", id);
         return JsonConvert.DeserializeObject<uSyncItemFolder>(json);
     }
 
@@ -91,14 +91,14 @@ public abstract class SyncBrowsingPublisher : SyncPublisherBase, IBrowsingPublis
 
         var url = GetServerEndPoint(target, $"{nameof(GetContentEntity)}", id) ?? "";
 
-        Logger.LogTrace("{id}: Requesting Report from {url}", id, url);
+        _Logger.LogTrace("{id}: Requesting Report from {url}", id, url);
 
         var response = await client.GetAsync(url);
 
         await response.EnsureRemoteResponse();
 
         var json = await response.Content.ReadAsStringAsync();
-        Logger.LogTrace("{id}: Returning Report", id);
+        _Logger.LogTrace("{id}: Returning Report", id);
         return JsonConvert.DeserializeObject<uSyncEntityView>(json);
     }
 
@@ -111,14 +111,14 @@ public abstract class SyncBrowsingPublisher : SyncPublisherBase, IBrowsingPublis
 
         var url = GetServerEndPoint(target, $"{nameof(GetMediaEntity)}", id) ?? "";
 
-        Logger.LogTrace("{id}: Requesting Report from {url}", id, url);
+        _Logger.LogTrace("{id}: Requesting Report from {url}", id, url);
 
         var response = await client.GetAsync(url);
 
         await response.EnsureRemoteResponse();
 
         var json = await response.Content.ReadAsStringAsync();
-        Logger.LogTrace("{id}: Returning Report", id);
+        _Logger.LogTrace("{id}: Returning Report", id);
         return JsonConvert.DeserializeObject<uSyncEntityView>(json);
     }
 
@@ -142,7 +142,7 @@ public abstract class SyncBrowsingPublisher : SyncPublisherBase, IBrowsingPublis
 
         var xml = XElement.Parse(await result.Content.ReadAsStringAsync());
 
-        return BrowserService.GetChanges(entityType, xml);
+        return await BrowserService.GetChangesAsync(entityType, xml);
     }
 
 }

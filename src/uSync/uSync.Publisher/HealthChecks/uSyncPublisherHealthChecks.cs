@@ -86,7 +86,7 @@ namespace uSync.Publisher.HealthChecks
             }
             var info = new DirectoryInfo(uSyncTemp);
 
-            var cutoff = DateTime.Now.AddHours(_cutOffHours * -1);
+            var cutoff = DateTime.UtcNow.AddHours(_cutOffHours * -1);
             int oldFolders = 0;
             int fullFolders = 0;
 
@@ -132,7 +132,10 @@ namespace uSync.Publisher.HealthChecks
             if (folderName == null)
                 return new HealthCheckStatus("No folder provided");
 
-            var uSyncTemp = Path.GetFullPath(Path.Combine(_hostingEnvironment.LocalTempPath, "uSync", folderName));
+            var uSyncRoot = Path.GetFullPath(Path.Combine(_hostingEnvironment.LocalTempPath, "uSync"));
+            var uSyncTemp = Path.GetFullPath(Path.Combine(uSyncRoot, folderName));
+            if (uSyncTemp != uSyncRoot && !uSyncTemp.StartsWith(uSyncRoot + Path.DirectorySeparatorChar))
+                return new HealthCheckStatus(folderName + " is not a folder in " + uSyncRoot) { ResultType = StatusResultType.Error };
 
             if (!Directory.Exists(uSyncTemp))
             {
@@ -140,7 +143,7 @@ namespace uSync.Publisher.HealthChecks
             }
 
             var info = new DirectoryInfo(uSyncTemp);
-            var cutoff = DateTime.Now.AddHours(_cutOffHours * -1);
+            var cutoff = DateTime.UtcNow.AddHours(_cutOffHours * -1);
 
             int folderCount = 0;
             int errors = 0;
