@@ -48,7 +48,7 @@ public class PublisherJsonFormatterFilter : IResultFilter
     /// <param name="context"></param>
     public void OnResultExecuting(ResultExecutingContext context)
     {
-        if (context.Result is ObjectResult androidJsonResult)
+        if (context.Result is ObjectResult objectResult)
         {
             var jsonSerializerSettings = new JsonSerializerSettings
             {
@@ -59,8 +59,8 @@ public class PublisherJsonFormatterFilter : IResultFilter
                 AllowInputFormatterExceptionMessages = true,
             };
 
-            androidJsonResult.Formatters.Clear();
-            androidJsonResult.Formatters.Add(new NewtonsoftJsonOutputFormatter(jsonSerializerSettings, _arrayPool, _options.Value, newtonsoftJsonOptions));
+            objectResult.Formatters.Clear();
+            objectResult.Formatters.Add(new NewtonsoftJsonOutputFormatter(jsonSerializerSettings, _arrayPool, _options.Value, newtonsoftJsonOptions));
         }
     }
 }

@@ -17,7 +17,7 @@ public class MediaSerializer(IEntityService entityService, MediaFileManager medi
     public Task<SyncAttempt<XElement>> SerializeAsync(IMedia item, SyncSerializerOptions options)
     {
         var node = SerializeBase(item, "Media", UmbracoObjectTypes.Media, x => x.EditedValue);
-        if (options.Settings.TryGetValue("IncludeFileHash", out var hash) && hash == "true")
+        if (options.Settings.TryGetValue("IncludeFileHash", out var includeFileHash) && includeFileHash == "true")
             node.Element("Info")!.Add(new XElement("FileHash", GetFileHash(GetFilePath(item))));
         return Task.FromResult(new SyncAttempt<XElement> { Success = true, Item = node });
     }

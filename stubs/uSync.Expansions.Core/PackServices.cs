@@ -296,9 +296,9 @@ public partial class SyncPackService(
         var path = Path.Combine(folder, handler.Folder);
         if (!Directory.Exists(path)) return [];
         return Directory.GetFiles(path, "*.config")
-            .Select(x => (x, XElement.Load(x)))
-            .OrderBy(x => int.TryParse(x.Item2.Attribute("Level")?.Value, out var level) ? level : 0)
-            .ThenBy(x => x.x)
+            .Select(x => (Path: x, Node: XElement.Load(x)))
+            .OrderBy(x => int.TryParse(x.Node.Attribute("Level")?.Value, out var level) ? level : 0)
+            .ThenBy(x => x.Path)
             .ToList();
     }
 
