@@ -49,7 +49,7 @@ public class PublishRuleTests
         Assert.True(flags.HasFlag(DependencyFlags.IncludeChildren));
         Assert.True(flags.HasFlag(DependencyFlags.IncludeMedia));
         Assert.False(flags.HasFlag(DependencyFlags.IncludeAncestors));
-        Assert.Equal((DependencyFlags)0, new SyncPublisherOptions { IncludeMedia = false }.ToDependencyFlags());
+        Assert.Equal(DependencyFlags.None, new SyncPublisherOptions { IncludeMedia = false }.ToDependencyFlags());
     }
 
     [Theory]

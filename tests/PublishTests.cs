@@ -83,7 +83,7 @@ public class PublishTests(SitesFixture sites)
     [Fact]
     public async Task AUserWithoutThePullPermissionIsRefused()
     {
-        var editor = await SiteContent.CreateUser(sites.Local, "pull-refused@example.com", "44dc260e-b4d4-4dd9-9081-eec5598f1641");
+        await SiteContent.CreateUser(sites.Local, "pull-refused@example.com", "44dc260e-b4d4-4dd9-9081-eec5598f1641");
         using var client = await SitesFixture.LoginAsync(sites.LocalUrl, "pull-refused@example.com", SiteContent.Password);
 
         var response = await client.PostAsJsonAsync("/umbraco/management/api/v1/processing/create", new { processor = "PublisherPipeline", strategy = "RealtimePullStrategy" });

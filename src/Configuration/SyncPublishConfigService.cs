@@ -167,7 +167,7 @@ public class SyncPublishConfigService : SyncBaseService<SyncPublishServer, SyncP
         server.PublisherSettings ??= new Dictionary<string, object>();
         server.AllowedServers ??= [];
 
-        return SaveServer(server); ;
+        return SaveServer(server);
     }
 
     /// <summary>

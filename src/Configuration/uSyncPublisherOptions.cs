@@ -60,12 +60,12 @@ namespace uSync.Publisher.Configuration
         /// <summary>
         ///   Page size ( amount of nodes on a page ) when sending Document things
         /// </summary>
-        public int PageSize { get; set; } = 100;
+        public int PageSize { get; set; } = uSyncPublisher.DefaultPageSize;
 
         /// <summary>
         ///   Page size ( amount of nodes on a page ) when sending media things
         /// </summary>
-        public int MediaPageSize { get; set; } = 5;
+        public int MediaPageSize { get; set; } = uSyncPublisher.MediaPageSize;
 
         /// <summary>
         ///   Allow deleteing orphaned items from all types

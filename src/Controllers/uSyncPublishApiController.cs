@@ -242,7 +242,7 @@ namespace uSync.Publisher.Controllers
 
             return new uSyncPublishServerStatus()
             {
-                Enabled = (int)status >= 100,
+                Enabled = status >= SyncServerStatus.Ready,
                 Status = status,
                 Message = message
             };
@@ -531,13 +531,12 @@ namespace uSync.Publisher.Controllers
         public AppKeySetupResult CreateKeys()
         {
             var (appId, appKey) = PublishAuthGen.GenerateAppKeyPair();
-            var result = new AppKeySetupResult()
+            return new AppKeySetupResult()
             {
                 AppId = appId,
                 AppKey = appKey,
                 Json = $"\"uSync\": {{\n   \"Publisher\": {{\n       \"Settings\": {{\n           \"IncomingEnabled\": true, \n           \"AppId\": \"{appId}\", \n           \"AppKey\": \"{appKey}\" \n       }}\n   }}\n}}"
             };
-            return result;
         }
 
 

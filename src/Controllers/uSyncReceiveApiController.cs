@@ -880,7 +880,7 @@ public class uSyncReceiveApiController : Controller
         {
             Content = (await _browserService.GetContentItemsAsync(request.Udis)).ToString(),
             ContentType = "text/xml",
-            StatusCode = 200
+            StatusCode = StatusCodes.Status200OK
         };
 
 
@@ -892,7 +892,7 @@ public class uSyncReceiveApiController : Controller
     {
         Content = (await _browserService.GetMediaItemsAsync(request.Udis)).ToString(),
         ContentType = "text/xml",
-        StatusCode = 200
+        StatusCode = StatusCodes.Status200OK
     };
 
     #endregion

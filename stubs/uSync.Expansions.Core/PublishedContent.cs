@@ -1,6 +1,7 @@
 // Stand-in for uSync.Expansions.PublishedContent (the maker's add-on for content): the serializer and handler that move documents with their published values and state.
 using System.Xml.Linq;
 
+using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.Models;
 using Umbraco.Cms.Core.Services;
 
@@ -41,7 +42,7 @@ public class PublishedContentHandler(IContentService contentService, PublishedCo
         var key = node.GetKey();
         var name = node.Attribute("Alias")?.Value ?? string.Empty;
         var parentKey = SyncContentSerializerBase.GetParentKey(node);
-        var parentId = parentKey == Guid.Empty ? -1
+        var parentId = parentKey == Guid.Empty ? Constants.System.Root
             : contentService.GetById(parentKey)?.Id ?? throw new InvalidOperationException($"The parent {parentKey} of {name} is missing");
 
         var item = contentService.GetById(key);
@@ -57,17 +58,17 @@ public class PublishedContentHandler(IContentService contentService, PublishedCo
         }
 
         SyncContentSerializerBase.DeserializeProperties(item, node);
-        var saved = contentService.Save(item, -1);
+        var saved = contentService.Save(item, Constants.Security.SuperUserId);
         if (!saved.Success) throw new InvalidOperationException($"Saving {name} failed: {saved.Result}");
 
         if (node.Element("Info")?.Element("Published")?.Value == "true")
         {
-            var published = contentService.Publish(item, ["*"], -1);
+            var published = contentService.Publish(item, ["*"], Constants.Security.SuperUserId);
             if (!published.Success) throw new InvalidOperationException($"Publishing {name} failed: {published.Result}");
         }
         else if (item.Published)
         {
-            contentService.Unpublish(item, "*", -1);
+            contentService.Unpublish(item, "*", Constants.Security.SuperUserId);
         }
 
         return Task.CompletedTask;

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;
 
@@ -55,7 +56,7 @@ public class PublisherServerController : uSyncPublisherControllerBase
     ///  Tests if we find a valid uSyncPublisher at the url given.
     /// </summary>
     [HttpGet("CheckServerUrl")]
-    [ProducesResponseType<uSyncPublishServerStatus>(200)]
+    [ProducesResponseType<uSyncPublishServerStatus>(StatusCodes.Status200OK)]
     public async Task<uSyncPublishServerStatus> CheckServerUrl(string url)
     {
         var status = SyncServerStatus.UnknownServer;
@@ -84,7 +85,7 @@ public class PublisherServerController : uSyncPublisherControllerBase
     ///  Test the server is registered and we can connect to it.
     /// </summary>
     [HttpGet("CheckServer")]
-    [ProducesResponseType<uSyncPublishServerStatus>(200)]
+    [ProducesResponseType<uSyncPublishServerStatus>(StatusCodes.Status200OK)]
     public async Task<uSyncPublishServerStatus> CheckServer(string server)
     {
         var message = "";
@@ -123,7 +124,7 @@ public class PublisherServerController : uSyncPublisherControllerBase
     /// <param name="request"></param>
     /// <returns></returns>
     [HttpPost("GetAvailableServers")]
-    [ProducesResponseType<IEnumerable<SyncPublishServerView>>(200)]
+    [ProducesResponseType<IEnumerable<SyncPublishServerView>>(StatusCodes.Status200OK)]
     public IActionResult GetAvailableServers(SyncPublishAvailableServerRequest request)
     {
         if (!IsLicenced())
@@ -148,7 +149,7 @@ public class PublisherServerController : uSyncPublisherControllerBase
     /// <param name="action"></param>
     /// <returns></returns>
     [HttpGet("GetServers")]
-    [ProducesResponseType<IEnumerable<SyncPublishServerView>>(200)]
+    [ProducesResponseType<IEnumerable<SyncPublishServerView>>(StatusCodes.Status200OK)]
     public IEnumerable<SyncPublishServerView> GetServers(
         [FromQuery]string action = "push",
         bool enabledOnly = true)
@@ -167,7 +168,7 @@ public class PublisherServerController : uSyncPublisherControllerBase
     }
 
     [HttpGet("GetAllServers")]
-    [ProducesResponseType<IEnumerable<SyncPublishServerView>>(200)]
+    [ProducesResponseType<IEnumerable<SyncPublishServerView>>(StatusCodes.Status200OK)]
     public IEnumerable<SyncPublishServerView> GetAllServers(
         bool enabledOnly = true)
     {
@@ -189,12 +190,12 @@ public class PublisherServerController : uSyncPublisherControllerBase
     }
 
     [HttpGet("GetServerByUrl")]
-    [ProducesResponseType<SyncPublishServerView>(200)]
+    [ProducesResponseType<SyncPublishServerView>(StatusCodes.Status200OK)]
     public SyncPublishServerView? GetServerByUrl(string url)
         => GetServerView(_serverService.GetServerByUrl(url, false));
 
     [HttpGet("GetServer")]
-    [ProducesResponseType<SyncPublishServerView>(200)]
+    [ProducesResponseType<SyncPublishServerView>(StatusCodes.Status200OK)]
     public SyncPublishServerView? GetServer(Guid key)
         => GetServerView(_serverService.GetServer(key) ?? _serverService.GetDefaultServer());
 
@@ -222,7 +223,7 @@ public class PublisherServerController : uSyncPublisherControllerBase
 
     [Authorize(Policy = "PublisherTreeAccess")]
     [HttpPost("SaveServer")]
-    [ProducesResponseType<bool>(200)]
+    [ProducesResponseType<bool>(StatusCodes.Status200OK)]
     public bool SaveServer(SyncPublishServerView model)
     {
         // got a server model. 
@@ -353,7 +354,7 @@ public class PublisherServerController : uSyncPublisherControllerBase
 
     [Authorize(Policy = "PublisherTreeAccess")]
     [HttpPost("CopyServer")]
-    [ProducesResponseType<bool>(200)]
+    [ProducesResponseType<bool>(StatusCodes.Status200OK)]
     public bool CopyServer(SyncPublishServerCopyView model)
     {
         var s = _serverService.GetServer(model.Alias, true);
@@ -373,13 +374,13 @@ public class PublisherServerController : uSyncPublisherControllerBase
 
     [Authorize(Policy = "PublisherTreeAccess")]
     [HttpDelete("DeleteServer")]
-    [ProducesResponseType<bool>(200)]
+    [ProducesResponseType<bool>(StatusCodes.Status200OK)]
     public bool DeleteServer(Guid key)
         => _publishConfig.DeleteServer(key);
 
     [Authorize(Policy = "PublisherTreeAccess")]
     [HttpPost("SetServerOrder")]
-    [ProducesResponseType<bool>(200)]
+    [ProducesResponseType<bool>(StatusCodes.Status200OK)]
     public bool SetServerOrder(string[] order)
     {
         for (var i = 0; i < order.Length; i++)
@@ -392,7 +393,7 @@ public class PublisherServerController : uSyncPublisherControllerBase
 
     [Authorize(Policy = "PublisherTreeAccess")]
     [HttpGet("AddToAllServers")]
-    [ProducesResponseType<bool>(200)]
+    [ProducesResponseType<bool>(StatusCodes.Status200OK)]
     public bool AddToAllServers(string server)
     {
         var s = _publishConfig.GetByAlias(server);

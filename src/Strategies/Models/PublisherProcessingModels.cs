@@ -48,7 +48,7 @@ public class PublisherProcessingOptions : ProcessingOptions, IProcessingOptions
 
     public List<SyncItem> Items { get; set; } = [];
 
-    public int? PageSize { get; set; } = 100;
+    public int? PageSize { get; set; } = uSyncPublisher.DefaultPageSize;
 
     public string? HandlerGroup { get; set; } = "All";
 
@@ -90,7 +90,7 @@ public class PublisherProcessingStepResponse : ProcessingStepResponse
             throw new InvalidOperationException("Request is not PublisherProcessingRequest");
         }
 
-        var response = new PublisherProcessingResponse(request.Id, success)
+        return new PublisherProcessingResponse(request.Id, success)
         {
             Message = this.Message,
             Options = this.Options,
@@ -98,11 +98,8 @@ public class PublisherProcessingStepResponse : ProcessingStepResponse
             Next = ProcessingRequestAction.Clone(request.Action, ActionResult?.NextFolder),
             ActionResult = ActionResult,
             AdditionalData = ActionResult?.AdditionalData ?? [],
-            Background = this.Background ?? null
+            Background = this.Background
         };
-
-
-        return response;
     }
 }
 

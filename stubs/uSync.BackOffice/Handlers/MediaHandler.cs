@@ -1,6 +1,7 @@
 // Stand-in for uSync.BackOffice (uSync's back-office library): the media handler (media XML, and the media file copied into the pack).
 using System.Xml.Linq;
 
+using Umbraco.Cms.Core;
 using Umbraco.Cms.Core.IO;
 using Umbraco.Cms.Core.Services;
 
@@ -47,7 +48,7 @@ public class MediaHandler(IMediaService mediaService, MediaSerializer serializer
         var key = node.GetKey();
         var name = node.Attribute("Alias")?.Value ?? string.Empty;
         var parentKey = SyncContentSerializerBase.GetParentKey(node);
-        var parentId = parentKey == Guid.Empty ? -1
+        var parentId = parentKey == Guid.Empty ? Constants.System.Root
             : mediaService.GetById(parentKey)?.Id ?? throw new InvalidOperationException($"The parent {parentKey} of {name} is missing");
 
         var item = mediaService.GetById(key);
