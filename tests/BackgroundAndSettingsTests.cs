@@ -6,7 +6,7 @@ using Xunit;
 namespace uSync.Publisher.Tests;
 
 /// <summary>
-///  Jobs 7 and 8: settings push and pull, background push and pull, restore points.
+///  Settings push and pull, background push and pull, restore points.
 /// </summary>
 [Collection(SitesCollection.Name)]
 public class BackgroundAndSettingsTests(SitesFixture sites)

@@ -15,7 +15,7 @@ using Xunit;
 namespace uSync.Publisher.Tests;
 
 /// <summary>
-///  Jobs 9 and 10: remote browsing, clean-up, the health check, the permissions, the OpenAPI document
+///  Remote browsing, clean-up, the health check, the permissions, the OpenAPI document
 ///  and servers from a file.
 /// </summary>
 [Collection(SitesCollection.Name)]

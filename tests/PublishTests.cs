@@ -13,7 +13,7 @@ using Xunit;
 namespace uSync.Publisher.Tests;
 
 /// <summary>
-///  Job 6: pull and push content and media through the processing pipeline; the system files of a pack.
+///  Pull and push content and media through the processing pipeline; the system files of a pack.
 /// </summary>
 [Collection(SitesCollection.Name)]
 public class PublishTests(SitesFixture sites)

@@ -17,7 +17,7 @@ using Xunit;
 namespace uSync.Publisher.Tests;
 
 /// <summary>
-///  Jobs 4 and 5: checking a remote site, the signature on receive calls, syncing the server list.
+///  Checking a remote site, the signature on receive calls, syncing the server list.
 /// </summary>
 [Collection(SitesCollection.Name)]
 public class RemoteTests(SitesFixture sites)

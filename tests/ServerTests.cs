@@ -5,7 +5,7 @@ using Xunit;
 namespace uSync.Publisher.Tests;
 
 /// <summary>
-///  Job 3: the servers API keeps the servers in uSyncPublisherServerConfig.
+///  The servers API keeps the servers in uSyncPublisherServerConfig.
 /// </summary>
 [Collection(SitesCollection.Name)]
 public class ServerTests(SitesFixture sites)

@@ -3,7 +3,7 @@ using Xunit;
 namespace uSync.Publisher.Tests;
 
 /// <summary>
-///  Job 2: the settings API.
+///  The settings API.
 /// </summary>
 [Collection(SitesCollection.Name)]
 public class SettingsTests(SitesFixture sites)

@@ -5,7 +5,7 @@ using Xunit;
 namespace uSync.Publisher.Tests;
 
 /// <summary>
-///  Job 1: Umbraco composes the plug-in and its migration plan creates the server table; a site without
+///  Umbraco composes the plug-in and its migration plan creates the server table; a site without
 ///  content shows the plug-in's no-nodes page.
 /// </summary>
 [Collection(SitesCollection.Name)]
