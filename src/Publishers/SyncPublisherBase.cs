@@ -37,7 +37,7 @@ public abstract class SyncPublisherBase(
     public virtual async Task<bool> IsEnabled(string target)
     {
         var status = await GetServerStatus(target);
-        return (((int)status) >= 100);
+        return status >= SyncServerStatus.Ready;
     }
 
     /// <summary>

@@ -100,7 +100,7 @@ public class SyncItemBrowserService
                 {
                     Id = x.Id.ToString(),
                     Name = x.Name,
-                    Udi = (Udi)x.GetUdi(),
+                    Udi = x.GetUdi(),
                     EntityType = "media",
                     RequiresFiles = false
                 }
@@ -146,7 +146,7 @@ public class SyncItemBrowserService
                 LocalItem = new uSync.Core.Sync.SyncLocalItem
                 {
                     Id = x.Id.ToString(),
-                    Udi = (Udi)x.GetUdi(),
+                    Udi = x.GetUdi(),
                     Name = x.Name,
                     EntityType = "document",
                     AllVariants = allLanguages.ToDictionary(k => k,
@@ -269,7 +269,7 @@ public class SyncItemBrowserService
             LocalItem = new uSync.Core.Sync.SyncLocalItem
             {
                 Id = item.Id.ToString(),
-                Udi = (Udi)item.GetUdi(),
+                Udi = item.GetUdi(),
                 Name = item.Name,
                 EntityType = "document",
                 AllVariants = allLanguages.ToDictionary(k => k,
@@ -307,7 +307,7 @@ public class SyncItemBrowserService
             LocalItem = new uSync.Core.Sync.SyncLocalItem
             {
                 Id = item.Id.ToString(),
-                Udi = (Udi)item.GetUdi(),
+                Udi = item.GetUdi(),
                 Name = item.Name,
                 EntityType = "media",
                 AllVariants = new Dictionary<string, uSync.Core.Sync.SyncVariantInfo>()

@@ -187,8 +187,8 @@ public class SyncPublishService
     public async Task<string> UnpackStream(Guid id, Stream stream)
     {
         var filename = $"{Guid.NewGuid()}.zip";
-        var folder = GetPackFilePath(id, filename);
-        return await _packFileService.UnpackStreamAsync(folder, stream);
+        var packFile = GetPackFilePath(id, filename);
+        return await _packFileService.UnpackStreamAsync(packFile, stream);
     }
 
     public async Task<MemoryStream> PackMediaAsync(SyncPublishRequest request, IEnumerable<Guid> keys)
