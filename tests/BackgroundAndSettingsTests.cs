@@ -79,12 +79,16 @@ public class BackgroundAndSettingsTests(SitesFixture sites)
         await SiteContent.CreatePublishedDocument(sites.Local, SitesFixture.PageType, "Restored page", "local title", key: key);
         await SiteContent.CreatePublishedDocument(sites.Remote, SitesFixture.PageType, "Restored page", "remote title", key: key);
         var before = RestorePoints("test-local");
+        await sites.Local.Send(HttpMethod.Post, "processing/create", new { processor = "PublisherPipeline", strategy = "RealtimePullStrategy" });
+        await Task.Delay(2100); // the strategy is made by now: the pull comes later.
 
         var pipeline = await sites.RunPipeline("RealtimePullStrategy", SitesFixture.Options("Pull", "remote", "document", [key], createRestorePoint: true));
 
         Assert.Equal("Completed", (string)pipeline["status"]!);
         var point = Assert.Single(RestorePoints("test-local").Except(before));
         Assert.Contains(Directory.GetFiles(point, "*", SearchOption.AllDirectories), x => File.ReadAllText(x).Contains("local title"));
+        var titled = DateTime.ParseExact(((string)JsonNode.Parse(File.ReadAllText(Path.Combine(point, "restore.json")))!["Title"]!)[^14..], "yyyyMMddHHmmss", null);
+        Assert.InRange(DateTime.ParseExact(Path.GetFileName(point)[..15], "yyyyMMdd_HHmmss", null) - titled, TimeSpan.Zero, TimeSpan.FromSeconds(1));
         Assert.Contains("remote title", (await sites.Local.Send(HttpMethod.Get, $"document/{key}"))!["values"]!.ToJsonString());
     }
 

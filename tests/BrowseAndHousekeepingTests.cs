@@ -33,6 +33,7 @@ public class BrowseAndHousekeepingTests(SitesFixture sites)
 
         var folder = await Publisher.GetFolder("remote", Guid.Empty, "document", 1);
         Assert.Contains(folder.Folders, x => x.Key == page && x.Name == "Browsed page");
+        Assert.Equal(0, (await Publisher.GetFolder("remote", page, "document", 1)).Pages);
 
         var view = await Publisher.GetEntityView("remote", page, "document");
         Assert.Equal("Browsed page", view.Name);

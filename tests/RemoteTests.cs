@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Headers;
 using System.Text.Encodings.Web;
 using System.Text.Json.Nodes;
 
@@ -61,6 +62,8 @@ public class RemoteTests(SitesFixture sites)
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         var servers = JsonNode.Parse(await response.Content.ReadAsStringAsync())!["servers"]!.AsArray();
         Assert.Contains(servers, x => (string)x!["alias"]! == "syncTarget");
+
+        Assert.False((bool)(await sites.Post("SyncSettings", new { servers = new[] { "noSuchServer" } }))!["success"]!);
     }
 
     [Fact]
@@ -142,6 +145,18 @@ public class SignatureTests(SitesFixture sites)
 
         var recent = DateTimeOffset.UtcNow.AddMinutes(-4).ToUnixTimeSeconds();
         Assert.Equal(HttpStatusCode.OK, (await Hmac.SendAsync(HttpMethod.Get, Enabled, timestamp: recent)).StatusCode);
+    }
+
+    [Fact]
+    public async Task ATimestampThatIsNoUnixTimeIsRefused()
+    {
+        using var client = new HttpClient();
+        foreach (var timestamp in new[] { "abc", "99999999999999" })
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, Enabled);
+            request.Headers.Authorization = new AuthenticationHeaderValue("hmacauth", $"{Hmac.AppId}:signature:{Guid.NewGuid()}:{timestamp}");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await client.SendAsync(request)).StatusCode);
+        }
     }
 
     [Fact]

@@ -27,6 +27,7 @@ public class ServerTests(SitesFixture sites)
 
         var byUrl = await sites.Get("GetServerByUrl?url=" + Uri.EscapeDataString("http://127.0.0.1:6101/umbraco"));
         Assert.Equal("save1", (string)byUrl!["alias"]!);
+        Assert.Equal("save1", (string)(await sites.Get("GetServerByUrl?url=" + Uri.EscapeDataString("HTTP://127.0.0.1:6101/UMBRACO")))!["alias"]!);
 
         var byKey = await sites.Get("GetServer?key=" + (string)byUrl["key"]!);
         Assert.Equal("http://127.0.0.1:6101/umbraco", (string)byKey!["url"]!);
@@ -87,6 +88,11 @@ public class ServerTests(SitesFixture sites)
         Assert.Equal(["modePush"], Aliases(await sites.Get("GetServers?action=push")));
 
         await sites.Publisher(HttpMethod.Delete, "DeleteServer?key=" + (string)(await sites.Get("GetServerByUrl?url=" + Uri.EscapeDataString(sites.LocalUrl + "/umbraco")))!["key"]!);
+
+        // a server saved with the old base url is this site too.
+        await sites.Post("SaveServer", new { alias = "selfBase", name = "selfBase", url = "http://127.0.0.1:6403/umbraco", baseUrl = sites.LocalUrl, icon = "icon-server", enabled = true, pullEnabled = true, publisherConfig = "", allowedServers = new[] { new { alias = "modePush", name = "modePush", icon = "icon-server", push = true, pull = false } } });
+        Assert.Equal(["modePush"], Aliases(await sites.Get("GetServers?action=push")));
+        await sites.Publisher(HttpMethod.Delete, "DeleteServer?key=" + (string)(await sites.Get("GetServerByUrl?url=" + Uri.EscapeDataString("http://127.0.0.1:6403/umbraco")))!["key"]!);
     }
 
     [Fact]

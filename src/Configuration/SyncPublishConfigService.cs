@@ -96,7 +96,7 @@ public class SyncPublishConfigService : SyncBaseService<SyncPublishServer, SyncP
         var servers = GetServers();
         if (servers == null) return null;
 
-        return servers.FirstOrDefault(x => url.StartsWith(x.Url));
+        return servers.FirstOrDefault(x => url.StartsWith(x.Url, StringComparison.InvariantCultureIgnoreCase));
     }
 
     /// <summary>

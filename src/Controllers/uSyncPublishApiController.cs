@@ -587,7 +587,11 @@ namespace uSync.Publisher.Controllers
             foreach (var serverAlias in model.Servers.Distinct())
             {
                 var sendServer = _serverService.GetServer(serverAlias, false);
-                if (sendServer == null) continue;
+                if (sendServer == null)
+                {
+                    results[serverAlias] = false;
+                    continue;
+                }
 
                 using (var client = GetHmacClient())
                 {
@@ -595,10 +599,7 @@ namespace uSync.Publisher.Controllers
 
                     var response = await client.PostAsJsonAsync(url, settingsView);
                     var content = await response.Content.ReadAsStringAsync();
-                    if (!response.IsSuccessStatusCode)
-                    {
-                        results[serverAlias] = false;
-                    }
+                    results[serverAlias] = response.IsSuccessStatusCode;
                 }
             }
 

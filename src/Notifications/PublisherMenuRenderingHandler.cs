@@ -230,6 +230,7 @@ public class PublisherMenuRenderingHandler : INotificationHandler<MenuRenderingN
 
             notification.Menu.Items.Insert(notification.Menu.Items.Count - 1, pullItem);
 
+            isFirstItem = false;
         }
 
         if (nodeId != Constants.System.Root)

@@ -130,8 +130,9 @@ public abstract class SyncPublisherBase(
 
             return true;
         }
-        catch
+        catch (Exception ex)
         {
+            _Logger.LogWarning(ex, "Unable to clean {id} on {server} : {message}", id, server, ex.Message);
             return false;
         }
     }

@@ -224,12 +224,18 @@ internal class HMACAuthenticationHandler : AuthenticationHandler<HMACAuthenticat
             return null;
         }
 
+        if (!long.TryParse(parametersVals[3], out var timestamp)
+            || timestamp < DateTimeOffset.MinValue.ToUnixTimeSeconds() || timestamp > DateTimeOffset.MaxValue.ToUnixTimeSeconds())
+        {
+            return null; // not a unix time
+        }
+
         return new AuthParameters
         {
             AppId = parametersVals[0],
             Signature = parametersVals[1],
             Nonce = parametersVals[2],
-            Timestamp = Convert.ToInt64(parametersVals[3])
+            Timestamp = timestamp
         };
     }
 }

@@ -112,7 +112,7 @@ public class SyncItemBrowserService
             Folders = folders.Where(x => x.IsFolder),
             Nodes = folders.Where(x => !x.IsFolder),
             Total = total,
-            Pages = (int)(total / _pageSize) + 1
+            Pages = (int)Math.Ceiling(total / (double)_pageSize)
         };
     }
 
@@ -164,7 +164,7 @@ public class SyncItemBrowserService
             Path = GetItemPath(item),
             Folders = items,
             Total = total,
-            Pages = (int)(total / _pageSize) + 1
+            Pages = (int)Math.Ceiling(total / (double)_pageSize)
         };
     }
 

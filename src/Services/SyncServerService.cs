@@ -43,7 +43,7 @@ public class SyncServerService
     ///  get server by url match checks defaults and non default server
     /// </summary>
     public SyncPublishServer? GetServerByAllUrls(string url, bool includeDisabled = false)
-        => GetServerByUrl(url, includeDisabled) ?? _publishConfig.GetByUrl(url);
+        => GetServerByUrl(url, includeDisabled) ?? _publishConfig.GetByBaseUrl(url);
 
     /// <summary>
     ///  gets a list of servers

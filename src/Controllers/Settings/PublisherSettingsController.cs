@@ -184,7 +184,11 @@ public class PublisherSettingsController(
         foreach (var serverAlias in model.Servers.Distinct())
         {
             var server = _serverService.GetServer(serverAlias, false);
-            if (server == null) continue;
+            if (server == null)
+            {
+                results[serverAlias] = false;
+                continue;
+            }
 
             // push to this server.
             using var client = GetHMACClient();

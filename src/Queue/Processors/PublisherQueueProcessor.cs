@@ -163,11 +163,10 @@ namespace uSync.Publisher.Queue.Processors
         {
             var scheduled = DateTime.Now;
 
-            if (request.Options.Attributes.ContainsKey("scheduled"))
+            if (request.Options.Attributes.ContainsKey("scheduled")
+                && DateTime.TryParse((string)request.Options.Attributes["scheduled"], out var parsed))
             {
-                DateTime.TryParse(
-                    (string)request.Options.Attributes["scheduled"],
-                    out scheduled);
+                scheduled = parsed;
             }
 
             return scheduled;
@@ -223,6 +222,8 @@ namespace uSync.Publisher.Queue.Processors
 
             hubConnection.Closed += async (error) =>
             {
+                // a connection closed by us (stopped or disposed) is not restarted.
+                if (error is null) return;
                 await Task.Delay(new Random().Next(0, 5) * 1000);
                 await hubConnection.StartAsync();
             };
@@ -248,7 +249,16 @@ namespace uSync.Publisher.Queue.Processors
                 });
             });
 
-            await hubConnection.StartAsync();
+            try
+            {
+                await hubConnection.StartAsync();
+            }
+            catch
+            {
+                await hubConnection.DisposeAsync();
+                throw;
+            }
+
             return hubConnection;
         }
     }

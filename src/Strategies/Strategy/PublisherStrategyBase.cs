@@ -283,16 +283,19 @@ public abstract class PublisherStrategyBase
 
     protected async Task<HubConnection?> GetSignalRHub(string alias, string prefix, uSyncCallbacks callbacks)
     {
+        HubConnection? connection = null;
         try
         {
             var server = ServerService.GetServer(alias, false);
             if (server == null) return null;
             var url = $"{server.Url}/SyncHub";
-            var connection = new HubConnectionBuilder().WithUrl(url).Build();
+            connection = new HubConnectionBuilder().WithUrl(url).Build();
             var prefixString = !string.IsNullOrWhiteSpace(prefix) ? $"{prefix} - " : "";
 
             connection.Closed += async (error) =>
             {
+                // a connection closed by us (stopped or disposed) is not restarted.
+                if (error is null) return;
                 await Task.Delay(new Random().Next(0, 5) * 1000);
                 connection ??= new HubConnectionBuilder().WithUrl(url).Build();
 
@@ -318,6 +321,7 @@ public abstract class PublisherStrategyBase
         catch (Exception ex)
         {
             Logger.LogDebug("Unable to connect to remote signalR hub {error}", ex.Message);
+            if (connection is not null) await connection.DisposeAsync();
             return null;
         }
     }

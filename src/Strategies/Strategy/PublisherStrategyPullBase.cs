@@ -127,6 +127,8 @@ public abstract class PublisherStrategyPullBase : InteractiveStrategyBase
         _actions.EnableAction("import.language", ShouldShowVariants(server, publisherOptions.Items.GetPrimaryItem()));
         _actions.EnableAction("import.report", server.PublisherSettings.ValueOrDefault("report", true));
         _actions.EnableAction(StepNames.CreateRestorePoint, publisherOptions.PublisherOptions?.CreateRestorePoint == true);
+        if (_sharedActions[StepNames.CreateRestorePoint] is ProcessingChildPipelineAction { Options: RestorePointProcessingOptions restorePoint })
+            restorePoint.Title = $"Publisher pull import {DateTime.Now:yyyyMMddHHmmss}";
 
         var import = _actions.FirstOrDefault(x => x.Alias.InvariantEquals("import.config"));
         if (import is not null)

@@ -439,8 +439,8 @@ public abstract class PublisherStrategyPushBase : InteractiveStrategyBase
         {
             if (stream != null)
             {
-                request.Callbacks?.Update?.Invoke($"Uploading Required files - Page {request.PageNumber + 1} of {totalPages}", request.PageNumber + 1, totalPages);
                 request.Callbacks?.Update?.Invoke("Uploading required files", 1, 2);
+                request.Callbacks?.Update?.Invoke($"Uploading Required files - Page {request.PageNumber + 1} of {totalPages}", request.PageNumber + 1, totalPages);
 
 
                 await UploadFile(listUrl, stream, request.Callbacks);
