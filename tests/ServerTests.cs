@@ -90,7 +90,7 @@ public class ServerTests(SitesFixture sites)
         await sites.Publisher(HttpMethod.Delete, "DeleteServer?key=" + (string)(await sites.Get("GetServerByUrl?url=" + Uri.EscapeDataString(sites.LocalUrl + "/umbraco")))!["key"]!);
 
         // a server saved with the old base url is this site too.
-        await sites.Post("SaveServer", new { alias = "selfBase", name = "selfBase", url = "http://127.0.0.1:6403/umbraco", baseUrl = sites.LocalUrl, icon = "icon-server", enabled = true, pullEnabled = true, publisherConfig = "", allowedServers = new[] { new { alias = "modePush", name = "modePush", icon = "icon-server", push = true, pull = false } } });
+        await sites.SaveServer("selfBase", "http://127.0.0.1:6403/umbraco", new[] { new { alias = "modePush", name = "modePush", icon = "icon-server", push = true, pull = false } }, baseUrl: sites.LocalUrl);
         Assert.Equal(["modePush"], Aliases(await sites.Get("GetServers?action=push")));
         await sites.Publisher(HttpMethod.Delete, "DeleteServer?key=" + (string)(await sites.Get("GetServerByUrl?url=" + Uri.EscapeDataString("http://127.0.0.1:6403/umbraco")))!["key"]!);
     }

@@ -184,8 +184,8 @@ public sealed class SitesFixture : IAsyncLifetime
     /// <summary>
     ///  save a server through the API, as the back office sends it.
     /// </summary>
-    public Task<JsonNode?> SaveServer(string alias, string url, object? allowedServers = null)
-        => Post("SaveServer", new { alias, name = alias, url, icon = "icon-server", enabled = true, pullEnabled = true, publisherConfig = "", allowedServers = allowedServers ?? Array.Empty<object>() });
+    public Task<JsonNode?> SaveServer(string alias, string url, object? allowedServers = null, string? baseUrl = null)
+        => Post("SaveServer", new { alias, name = alias, url, baseUrl, icon = "icon-server", enabled = true, pullEnabled = true, publisherConfig = "", allowedServers = allowedServers ?? Array.Empty<object>() });
 
     /// <summary>
     ///  create a media folder through Umbraco's Management API; returns its key.
